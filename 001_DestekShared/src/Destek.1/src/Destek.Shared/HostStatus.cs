@@ -1,0 +1,3 @@
+namespace Destek.Shared;
+
+public record HostStatus(string Code, string Message);

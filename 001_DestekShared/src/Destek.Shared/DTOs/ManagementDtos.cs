@@ -1,0 +1,3 @@
+namespace Destek.Shared;
+
+public record UpdateCompanyRequest(string Name, bool IsActive);

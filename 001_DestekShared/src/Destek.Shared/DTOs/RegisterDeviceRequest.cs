@@ -1,0 +1,3 @@
+namespace Destek.Shared;
+
+public record RegisterDeviceRequest(string MachineName, OsType OsType, string OsVersion, string AppVersion);

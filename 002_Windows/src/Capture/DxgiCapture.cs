@@ -1,0 +1,83 @@
+using System;
+using System.Runtime.InteropServices;
+using Vortice.Direct3D;
+using Vortice.Direct3D11;
+using Vortice.DXGI;
+
+namespace Destek.Client.Windows.Services;
+
+/// <summary>
+/// DXGI Desktop Duplication. AcquireNextFrame donanım hızlandırmalı masaüstünü
+/// GDI'nin aksine gerçekten yakalar.
+/// </summary>
+public sealed class DxgiCapture : IDisposable
+{
+    public enum Result { Frame, NoChange, Lost }
+
+    private readonly ID3D11Device _device;
+    private readonly ID3D11DeviceContext _context;
+    private readonly IDXGIOutputDuplication _dup;
+    private readonly ID3D11Texture2D _staging;
+
+    public int Width { get; }
+    public int Height { get; }
+
+    private DxgiCapture(ID3D11Device device, ID3D11DeviceContext context,
+                        IDXGIOutputDuplication dup, int w, int h)
+    {
+        _device = device; _context = context; _dup = dup; Width = w; Height = h;
+        _staging = device.CreateTexture2D(new Texture2DDescription
+        {
+            Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
+            Format = Format.B8G8R8A8_UNorm, SampleDescription = new(1, 0),
+            Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read,
+            BindFlags = BindFlags.None
+        });
+    }
+
+    /// <param name="timeoutMs">Yeni çerçeve gelmezse en fazla bu kadar bekler.</param>
+    public Result Acquire(byte[] buffer, int timeoutMs)
+    {
+        Vortice.Direct3D11.MappedSubresource map;
+        IDXGIResource? res = null;
+        SharpGen.Runtime.Result r = _dup.AcquireNextFrame((uint)timeoutMs, out OutduplFrameInfo info, out res);
+
+        if (r.Code == ResultCode.WaitTimeout.Code) return Result.NoChange;
+        if (r.Failure) return Result.Lost;   // erişim kaybı, mod değişimi → yeniden kur
+
+        try
+        {
+            if (info.LastPresentTime == 0) return Result.NoChange; // imleç biçimi vb.
+
+            using (var tex = res!.QueryInterface<ID3D11Texture2D>())
+                _context.CopyResource(_staging, tex);
+
+            map = _context.Map(_staging, 0, MapMode.Read, MapFlags.None);
+            try
+            {
+                int rowBytes = Width * 4;
+                for (int y = 0; y < Height; y++)
+                    Marshal.Copy(map.DataPointer + y * (nint)map.RowPitch, buffer, y * rowBytes, rowBytes);
+            }
+            finally { _context.Unmap(_staging, 0); }
+            return Result.Frame;
+        }
+        catch
+        {
+            return Result.Lost;
+        }
+        finally
+        {
+            res?.Dispose();
+            try { _dup.ReleaseFrame(); } catch { }
+        }
+    }
+
+    public void Dispose()
+    {
+        _staging.Dispose();
+        _dup.Dispose();
+        _context.Dispose();
+        _device.Dispose();
+    }
+}

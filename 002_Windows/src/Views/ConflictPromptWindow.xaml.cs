@@ -1,0 +1,8 @@
+namespace Destek.Client.Windows.Views;
+
+public enum ConflictChoice
+{
+    Overwrite,
+    Rename,
+    Skip
+}
