@@ -3,6 +3,8 @@ using System.Runtime.InteropServices;
 using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using ResultCode = Vortice.DXGI.ResultCode;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace Destek.Client.Windows.Services;
 
@@ -33,6 +35,56 @@ public sealed class DxgiCapture : IDisposable
             Usage = ResourceUsage.Staging, CPUAccessFlags = CpuAccessFlags.Read,
             BindFlags = BindFlags.None
         });
+    }
+
+    /// <summary>
+    /// Varsayılan bağdaştırıcının birincil çıkışı (0. çıkış) için çoğaltmayı kurar.
+    /// Kurulamazsa (güvenli masaüstü, erişim yok, desteklenmiyor) null döner; nedeni günlüğe yazılır.
+    /// </summary>
+    public static DxgiCapture? Create()
+    {
+        ID3D11Device? device = null;
+        ID3D11DeviceContext? context = null;
+        IDXGIOutputDuplication? dup = null;
+        try
+        {
+            FeatureLevel[] levels =
+            [
+                FeatureLevel.Level_11_0, FeatureLevel.Level_10_1, FeatureLevel.Level_10_0,
+                FeatureLevel.Level_9_3, FeatureLevel.Level_9_2, FeatureLevel.Level_9_1,
+            ];
+            D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport, levels,
+                out device, out context).CheckError();
+
+            using var dxgiDevice = device!.QueryInterface<IDXGIDevice>();
+            using var adapter = dxgiDevice.GetAdapter();
+            if (adapter.EnumOutputs(0, out IDXGIOutput? output).Failure || output is null)
+            {
+                AppLog.Warn("Ekran yakalama kurulamadı: birincil çıkış bulunamadı");
+                context?.Dispose();
+                device.Dispose();
+                return null;
+            }
+
+            int w, h;
+            using (output)
+            using (var output1 = output.QueryInterface<IDXGIOutput1>())
+            {
+                var r = output1.Description.DesktopCoordinates;
+                w = r.Right - r.Left;
+                h = r.Bottom - r.Top;
+                dup = output1.DuplicateOutput(device);
+            }
+            return new DxgiCapture(device, context!, dup, w, h);
+        }
+        catch (Exception ex)
+        {
+            AppLog.Warn("Ekran yakalama kurulamadı: " + ex.Message);
+            dup?.Dispose();
+            context?.Dispose();
+            device?.Dispose();
+            return null;
+        }
     }
 
     /// <param name="timeoutMs">Yeni çerçeve gelmezse en fazla bu kadar bekler.</param>

@@ -38,7 +38,7 @@ public sealed class HostFileSystem : IDisposable
     public bool Handle(byte[] p)
     {
         var type = (PacketType)p[0];
-        if (type is PacketType.FileChunk or PacketType.FileDone or PacketType.FileFailed or PacketType.FsRequest
+        if (type is PacketType.FileChunk or PacketType.FileComplete or PacketType.FileCancel or PacketType.FsRequest
             or PacketType.UploadBegin or PacketType.DownloadRequest)
         {
             _queue.Writer.TryWrite(p);
@@ -104,14 +104,14 @@ public sealed class HostFileSystem : IDisposable
                 }
                 break;
             }
-            case PacketType.FileDone:
-            case PacketType.FileFailed:
+            case PacketType.FileComplete:
+            case PacketType.FileCancel:
             {
                 var id = new Guid(p.AsSpan(1, 16));
                 if (_uploads.TryRemove(id, out var up))
                 {
                     await up.Stream.DisposeAsync();
-                    if (p[0] == (byte)PacketType.FileDone)
+                    if (p[0] == (byte)PacketType.FileComplete)
                     {
                         AppLog.Info($"Dosya alındı: {up.Path}");
                         FileReceived?.Invoke(up.Path);
@@ -122,7 +122,7 @@ public sealed class HostFileSystem : IDisposable
                         try { RunAsUser(() => { File.Delete(up.Path); return 0; }); } catch { }
                     }
                 }
-                else if (p[0] == (byte)PacketType.FileFailed && _downloads.TryRemove(id, out var cts))
+                else if (p[0] == (byte)PacketType.FileCancel && _downloads.TryRemove(id, out var cts))
                 {
                     cts.Cancel();
                 }
@@ -180,13 +180,13 @@ public sealed class HostFileSystem : IDisposable
                     offset += read;
                 }
             }
-            await Send(Packets.FileDone(id, PacketType.FileDone));
+            await Send(Packets.FileDone(id, PacketType.FileComplete));
         }
         catch (OperationCanceledException) { }
         catch (Exception ex)
         {
             AppLog.Error("Dosya gönderilemedi", ex);
-            try { await Send(Packets.FileDone(id, PacketType.FileFailed)); } catch { }
+            try { await Send(Packets.FileDone(id, PacketType.FileCancel)); } catch { }
         }
         finally
         {

@@ -202,6 +202,25 @@ internal static class Win32
     [DllImport("userenv.dll", SetLastError = true)]
     public static extern bool DestroyEnvironmentBlock(IntPtr env);
 
+    // --- girdi (SendInput) ---------------------------------------------------
+    public const uint INPUT_MOUSE = 0;
+    public const uint INPUT_KEYBOARD = 1;
+    public const uint MOUSEEVENTF_MOVE = 0x0001;
+    public const uint MOUSEEVENTF_LEFTDOWN = 0x0002;
+    public const uint MOUSEEVENTF_LEFTUP = 0x0004;
+    public const uint MOUSEEVENTF_RIGHTDOWN = 0x0008;
+    public const uint MOUSEEVENTF_RIGHTUP = 0x0010;
+    public const uint MOUSEEVENTF_MIDDLEDOWN = 0x0020;
+    public const uint MOUSEEVENTF_MIDDLEUP = 0x0040;
+    public const uint MOUSEEVENTF_WHEEL = 0x0800;
+    public const uint MOUSEEVENTF_ABSOLUTE = 0x8000;
+    public const uint KEYEVENTF_EXTENDEDKEY = 0x0001;
+    public const uint KEYEVENTF_KEYUP = 0x0002;
+
+    /// <summary>Fare/klavye olaylarini girdi akisina ekler; eklenen olay sayisini dondurur (0 = basarisiz).</summary>
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern uint SendInput(uint count, INPUT[] inputs, int size);
+
     /// <summary>Secure Attention Sequence (Ctrl+Alt+Del) gonderir.</summary>
     [DllImport("sas.dll")]
     public static extern void SendSAS(bool asUser);
@@ -229,6 +248,40 @@ internal static class Win32
     {
         public IntPtr hProcess, hThread;
         public int dwProcessId, dwThreadId;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct INPUT
+    {
+        public uint type;
+        public INPUTUNION u;
+    }
+
+    /// <summary>
+    /// mi/ki ayni yerde baslar. dwExtraInfo isaretci oldugundan x64'te birlik 8 bayta hizalanir:
+    /// INPUT x64'te 40, x86'da 28 bayt (Marshal.SizeOf ile verilir).
+    /// </summary>
+    [StructLayout(LayoutKind.Explicit)]
+    public struct INPUTUNION
+    {
+        [FieldOffset(0)] public MOUSEINPUT mi;
+        [FieldOffset(0)] public KEYBDINPUT ki;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MOUSEINPUT
+    {
+        public int dx, dy;
+        public uint mouseData, dwFlags, time;
+        public IntPtr dwExtraInfo;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct KEYBDINPUT
+    {
+        public ushort wVk, wScan;
+        public uint dwFlags, time;
+        public IntPtr dwExtraInfo;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -66,11 +66,11 @@ public static class AgentLauncher
             int own = Process.GetCurrentProcess().SessionId;
             if (!string.IsNullOrWhiteSpace(env))
                 return env.Split(',').Select((u, i) => new WinSessionInfo(own + (i * 100), u.Trim(), i == 0)).ToList();
-            return new() { new(own, Environment.UserName, Active: true) };
+            return new() { new(own, Environment.UserName, Console: true) };
         }
         uint console = Win32.WTSGetActiveConsoleSessionId();
         return Win32.Sessions().Where(s => s.Id != 0 && s.User != null && s.State == Win32.WtsState.Active)
-            .Select(s => new WinSessionInfo((int)s.Id, s.User, Active: s.Id == console)).ToList();
+            .Select(s => new WinSessionInfo((int)s.Id, s.User, Console: s.Id == console)).ToList();
     }
 
     public static bool HasUserSession()

@@ -9,6 +9,29 @@ public partial class DeviceEditWindow : Window
 {
     private readonly SavedDeviceDto? _existing;
 
+    public DeviceEditWindow(IEnumerable<string> customers, SavedDeviceDto? existing)
+    {
+        InitializeComponent();
+        _existing = existing;
+        Title = existing == null ? "Cihaz ekle" : "Cihazı düzenle";
+        var cmp = StringComparer.CurrentCultureIgnoreCase;
+        CustomerBox.ItemsSource = customers.Distinct(cmp).OrderBy(c => c, cmp).ToList();
+        // Firmanın ortak listesi yalnız bir firmaya bağlı kullanıcı için.
+        CompanyCheck.Visibility = App.Api.Session?.CompanyId != null ? Visibility.Visible : Visibility.Collapsed;
+        if (existing != null)
+        {
+            IdBox.Text = existing.DeviceCode;
+            NameBox.Text = existing.DisplayName;
+            CustomerBox.Text = existing.CustomerName ?? "";
+            GroupBox.Text = existing.GroupName ?? "";
+            NotesBox.Text = existing.Notes ?? "";
+            CompanyCheck.IsChecked = existing.Visibility == DeviceScope.Company;
+        }
+        ForgetPasswordButton.Visibility = existing != null && DevicePasswords.Has(existing.DeviceCode)
+            ? Visibility.Visible : Visibility.Collapsed;
+        Loaded += (_, _) => (existing == null ? IdBox : NameBox).Focus();
+    }
+
     private void ShowError(string msg)
     {
         ErrorText.Text = msg;

@@ -23,6 +23,8 @@ public static class AgentMode
     public static async void Start(string[] args)
     {
         AppLog.Init(DeviceIdentity.MachineDir, "agent.log");
+        // Onay penceresi kapanınca WPF agent'ı kapatmasın; çıkışı Exit yapar.
+        Application.Current.ShutdownMode = ShutdownMode.OnExplicitShutdown;
         if (args.Length < 2 || !Guid.TryParse(args[1], out _sessionId)) { Exit("Geçersiz parametre"); return; }
         var viewer = "Destek";
         try { if (args.Length > 2) viewer = Encoding.UTF8.GetString(Convert.FromBase64String(args[2])); } catch { }

@@ -46,6 +46,7 @@ public sealed class RootNode : TreeNode
     public List<object> Children { get; }
     public int Online { get; set; }
     public int Total { get; set; }
+    public string Title => _title;
     public string Header => $"{_title} ({Online}) ({Total})";
 }
 
@@ -67,6 +68,39 @@ public sealed class CustomerNode : TreeNode
     public List<DeviceNode> Devices { get; }
     public int Online { get; set; }
     public int Total { get; set; }
+    public string Title => Name;
 
     public string Header => $"{Name} ({Online}) ({Total})";
+}
+
+/// <summary>Ağaçtaki kayıtlı cihaz.</summary>
+public sealed class DeviceNode
+{
+    public DeviceNode(SavedDeviceDto dto) => Dto = dto;
+    public SavedDeviceDto Dto { get; }
+}
+
+/// <summary>Yetkililer altındaki kullanıcı; CanRequest ise çift tıklama bağlantı isteği gönderir.</summary>
+public sealed class UserNode
+{
+    public UserNode(ColleagueDto user, bool canRequest)
+    {
+        User = user;
+        CanRequest = canRequest;
+    }
+
+    public ColleagueDto User { get; }
+    public bool CanRequest { get; }
+}
+
+/// <summary>Yetkililer altında başka bir firmanın kullanıcıları (sistem yöneticisi görür).</summary>
+public sealed class CompanyUsersNode : TreeNode
+{
+    public CompanyUsersNode(string company) => Title = company;
+
+    public override string Key => "yetkililer|firma:" + Title;
+    public string Title { get; }
+    public List<UserNode> Users { get; } = new();
+    public int Online { get; set; }
+    public int Total { get; set; }
 }
