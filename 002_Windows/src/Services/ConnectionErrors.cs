@@ -41,7 +41,7 @@ public static class ConnectionErrors
             if (e is HttpRequestException hre)
             {
                 if (hre.StatusCode >= HttpStatusCode.InternalServerError) return Kind.Server;
-                if (hre.StatusCode == null) return Kind.Unreachable;
+                if (hre.StatusCode == null) return hre.InnerException is AuthenticationException ? Kind.Ssl : Kind.Unreachable;
             }
         }
         return ex != null ? Kind.Server : Kind.Other;

@@ -1,0 +1,82 @@
+using System.Net;
+using System.Net.Sockets;
+using Destek.Client.Windows.Services;
+using Destek.Shared;
+using static Destek.Client.Windows.Services.ApiClient.RefreshResult;
+
+namespace Destek.Tests;
+
+/// <summary>Giriş ve kayıtlı cihazlar: ApiClient sunucu yerine geçene karşı.</summary>
+[Collection("sunucu")]
+public sealed class ApiTests(ServerFixture server)
+{
+    private const string Email = "admin@destek.local", Password = "Destek12345";
+
+    private async Task<ApiClient> Admin()
+    {
+        var api = new ApiClient(server.Url);
+        Assert.True(await api.LoginAsync(Email, Password, false));
+        return api;
+    }
+
+    [Fact]
+    public async Task BeniHatirla_BelirtecleYeniIstemciGirer()
+    {
+        var api = new ApiClient(server.Url);
+        Assert.True(await api.LoginAsync(Email, Password, rememberMe: true));
+        var token = api.Session!.RefreshToken;
+        Assert.False(string.IsNullOrEmpty(token));
+
+        var fresh = new ApiClient(server.Url);
+        Assert.Equal(Success, await fresh.RefreshAsync(token));
+        Assert.Equal(api.Session.UserId, fresh.Session!.UserId);
+        Assert.False(string.IsNullOrEmpty(fresh.Session.RefreshToken)); // yenisi kaydedilir
+    }
+
+    [Fact]
+    public async Task YanlisSifre_FalseVeIleti()
+    {
+        var api = new ApiClient(server.Url);
+        Assert.False(await api.LoginAsync(Email, "yanlis-sifre", false));
+        Assert.False(string.IsNullOrWhiteSpace(api.LoginError));
+        Assert.Null(api.Session);
+    }
+
+    [Fact]
+    public async Task Yenileme_BilinmeyenBelirtecInvalid_SunucuYoksaNetworkError()
+    {
+        Assert.Equal(Invalid, await new ApiClient(server.Url).RefreshAsync("bilinmeyen"));
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        var port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop(); // kapalı port: kimse yanıt vermez
+        Assert.Equal(NetworkError, await new ApiClient($"http://127.0.0.1:{port}").RefreshAsync("x"));
+    }
+
+    [Fact]
+    public async Task KayitliCihaz_EkleListeleGuncelleSil()
+    {
+        var api = await Admin();
+        var code = (await api.RegisterDeviceAsync()).DeviceCode;
+        var req = new SaveDeviceRequest(code, "Muhasebe PC", "Acme", "Ofis", "", DeviceScope.Personal);
+        Assert.Null(await api.SaveDeviceAsync(req));
+        var saved = Assert.Single(await api.GetSavedDevicesAsync(), d => d.DeviceCode == code);
+        Assert.Equal(("Muhasebe PC", "Acme"), (saved.DisplayName, saved.CustomerName));
+
+        Assert.Null(await api.UpdateSavedDeviceAsync(saved.Id, req with { DisplayName = "Kasa PC" }));
+        Assert.Equal("Kasa PC", Assert.Single(await api.GetSavedDevicesAsync(), d => d.DeviceCode == code).DisplayName);
+
+        await api.DeleteSavedDeviceAsync(saved.Id);
+        Assert.DoesNotContain(await api.GetSavedDevicesAsync(), d => d.DeviceCode == code);
+    }
+
+    [Fact]
+    public async Task KayitliCihaz_KayitsizKod_SunucununIletisiDoner()
+    {
+        var api = await Admin();
+        var before = (await api.GetSavedDevicesAsync()).Select(d => d.Id);
+        var err = await api.SaveDeviceAsync(new SaveDeviceRequest("000000000", "Yok", "", "", "", DeviceScope.Personal));
+        Assert.Equal("Bu ID ile kayıtlı bir cihaz yok.", err);
+        Assert.Equal(before, (await api.GetSavedDevicesAsync()).Select(d => d.Id));
+    }
+}
