@@ -299,16 +299,8 @@ public static class ServiceInstaller
     /// <summary>sc.exe'yi çalıştırır; çıkış kodu ve çıktısı döner.</summary>
     private static (int Code, string Output) Sc(params string[] args)
     {
-        var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "sc.exe"))
-        {
-            UseShellExecute = false, CreateNoWindow = true,
-            RedirectStandardOutput = true, RedirectStandardError = true
-        };
-        foreach (var a in args) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi)!;
-        var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
-        p.WaitForExit(30000);
-        AppLog.Info($"sc {string.Join(" ", args)} → {p.ExitCode}");
-        return (p.ExitCode, output);
+        var r = RemoteRestart.Run("sc.exe", args);
+        AppLog.Info($"sc {string.Join(" ", args)} → {r.Code}");
+        return r;
     }
 }

@@ -121,7 +121,7 @@ public static class RemoteRestart
         }
     }
 
-    private static (int Code, string Output) Run(string exe, params string[] args)
+    internal static (int Code, string Output) Run(string exe, params string[] args)
     {
         var psi = new ProcessStartInfo(System.IO.Path.Combine(Environment.SystemDirectory, exe))
         {
