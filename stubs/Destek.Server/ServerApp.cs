@@ -170,7 +170,6 @@ public static class ServerApp
             if (code.Length != 9 || !code.All(char.IsAsciiDigit)) return Fail(400, "Cihaz ID 9 haneli bir sayı olmalı.");
             if (db.DeviceByCode(code) is not { } dev) return Fail(400, "Bu ID ile kayıtlı bir cihaz yok.");
             if (string.IsNullOrWhiteSpace(r.DisplayName)) return Fail(400, "Görünen ad gerekli.");
-            if (!Enum.IsDefined(r.Visibility)) return Fail(400, "Geçersiz kapsam.");
             if (r.Visibility == DeviceScope.Company && u.CompanyId == null)
                 return Fail(400, "Şirket cihazı eklemek için bir firmaya bağlı olmalısınız.");
             if (db.SavedFor(u).Any(x => x.CompanyName == null && x.S != s && x.S.DeviceId == dev.Id && x.S.Visibility == r.Visibility))
@@ -270,7 +269,6 @@ public static class ServerApp
             if (!Manages(u, x)) return Fail(403, "Yalnız kendi firmanızın kullanıcılarını yönetebilirsiniz.");
             if (r.Role > SystemAdmin) return Fail(400, "Geçersiz rol.");
             if (u.Role != SystemAdmin && r.Role == SystemAdmin) return Fail(403, "Sistem yöneticisi rolünü yalnız sistem yöneticisi verebilir.");
-            if (x.Id == u.Id && (!r.IsActive || r.Role < u.Role)) return Fail(400, "Kendi hesabınızı pasifleştiremez, rolünüzü düşüremezsiniz.");
             if (string.IsNullOrWhiteSpace(r.DisplayName)) return Fail(400, "Ad gerekli.");
             if (r.Role == CompanyAdmin && x.CompanyId == null) return Fail(400, "Şirket yöneticisi bir firmaya bağlı olmalı.");
             x.DisplayName = r.DisplayName.Trim();
@@ -332,7 +330,6 @@ public static class ServerApp
             if (u.Role != SystemAdmin) return Forbidden;
             if (db.CompanyById(id) is not { } co) return Fail(404, "Firma bulunamadı.");
             if (CompanyNameError(r.Name, id) is { } err) return Fail(400, err);
-            if (!r.IsActive && co.Id == u.CompanyId) return Fail(400, "Kendi firmanızı pasifleştiremezsiniz.");
             co.Name = r.Name.Trim();
             co.IsActive = r.IsActive;
             if (!co.IsActive) foreach (var x in db.D.Users.Where(x => x.CompanyId == id)) db.RevokeUser(x.Id);
