@@ -349,11 +349,10 @@ public static class ServerApp
         static bool Range(string? from, string? to, out DateTime a, out DateTime z)
         {
             a = DateTime.MinValue; z = DateTime.MaxValue;
-            bool Parse(string? s, out DateTime d) =>
-                DateTime.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out d);
+            bool Parse(string? s, out DateTime d) => DateTime.TryParse(s, CultureInfo.InvariantCulture,
+                DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out d);
             if (!string.IsNullOrEmpty(from) && !Parse(from, out a)) return false;
-            if (!string.IsNullOrEmpty(to)) { if (!Parse(to, out z)) return false; z = z.AddDays(1); }   // 'to' dahil
-            return true;
+            return string.IsNullOrEmpty(to) || Parse(to, out z);   // UTC anları: from ≤ t < to
         }
 
         static bool Match(string? q, params string?[] fields)
@@ -365,7 +364,7 @@ public static class ServerApp
                 || (bare.Length > 0 && f.Contains(bare, StringComparison.OrdinalIgnoreCase))));
         }
 
-        const string BadDate = "Tarih yyyy-MM-dd biçiminde olmalı.";
+        const string BadDate = "Tarih ISO 8601 biçiminde (UTC an) olmalı.";
 
         app.MapGet("/api/reports/sessions", (HttpContext c, string? from, string? to, string? q) => Authed(db, c, u =>
         {

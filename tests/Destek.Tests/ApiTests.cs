@@ -1,12 +1,14 @@
 using System.Net;
+using System.Net.Http.Headers;
 using System.Net.Sockets;
+using Destek.Server;
 using Destek.Client.Windows.Services;
 using Destek.Shared;
 using static Destek.Client.Windows.Services.ApiClient.RefreshResult;
 
 namespace Destek.Tests;
 
-/// <summary>Giriş ve kayıtlı cihazlar: ApiClient sunucu yerine geçene karşı.</summary>
+/// <summary>Giriş, çıkış, kayıtlı cihazlar ve raporların tarih aralığı: ApiClient sunucu yerine geçene karşı.</summary>
 [Collection("sunucu")]
 public sealed class ApiTests(ServerFixture server)
 {
@@ -78,5 +80,47 @@ public sealed class ApiTests(ServerFixture server)
         var err = await api.SaveDeviceAsync(new SaveDeviceRequest("000000000", "Yok", "", "", "", DeviceScope.Personal));
         Assert.Equal("Bu ID ile kayıtlı bir cihaz yok.", err);
         Assert.Equal(before, (await api.GetSavedDevicesAsync()).Select(d => d.Id));
+    }
+
+    [Fact]
+    public async Task Cikis_BeniHatirlamadan_EskiErisimBelirteciGecersizOlur()
+    {
+        var api = await Admin();
+        var token = api.Session!.Token;
+        await api.LogoutAsync(null);
+        Assert.Null(api.Session);
+        using var http = new HttpClient { BaseAddress = new Uri(server.Url) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/devices/saved")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Rapor_YerelGeceYarisindanSonrakiOturum_OGununAraligindadir()
+    {
+        var tz = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Europe/Istanbul"); // UTC+3, makinenin saat diliminden bağımsız
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            var api = await Admin();
+            var host = Guid.NewGuid().ToString("N");
+            var sid = Guid.NewGuid();
+            var at = new DateTime(2026, 12, 9, 22, 30, 0, DateTimeKind.Utc); // yerel 10.12 01:30
+            lock (server.Store)
+            {
+                server.Store.D.Sessions.Add(new SessionRecord { Id = sid, StartedAt = at, UserName = "Test", HostCode = host });
+                server.Store.D.Files.Add(new FileRecord { SessionId = sid, At = at, Direction = 1, FileName = "a.txt" });
+            }
+            DateTime day10 = new(2026, 12, 10), day9 = new(2026, 12, 9); // DatePicker gibi: yerel gün
+            Assert.Equal(sid, Assert.Single(await api.GetSessionReportAsync(day10, day10, host)).Id);
+            Assert.Equal(sid, Assert.Single(await api.GetFileReportAsync(day10, day10, host)).SessionId);
+            Assert.Empty(await api.GetSessionReportAsync(day9, day9, host));
+            Assert.Empty(await api.GetFileReportAsync(day9, day9, host));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", tz);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Runtime.CompilerServices;
 using Destek.Server;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Destek.Tests;
 
@@ -22,11 +23,13 @@ public sealed class ServerFixture : IAsyncLifetime
     private readonly string _dir = Directory.CreateTempSubdirectory("destek-sunucu-").FullName;
     private WebApplication? _app;
     public string Url { get; private set; } = "";
+    public string UpdatesDir => Path.Combine(_dir, "updates");
+    public Store Store => _app!.Services.GetRequiredService<Store>();
 
     public async Task InitializeAsync()
     {
         _app = ServerApp.Build(["--urls", "http://127.0.0.1:0", "--DataFile", Path.Combine(_dir, "veri.json"),
-            "--UpdatesDir", Path.Combine(_dir, "updates"), "--Logging:LogLevel:Default", "Warning"]);
+            "--UpdatesDir", UpdatesDir, "--Logging:LogLevel:Default", "Warning"]);
         await _app.StartAsync();
         Url = _app.Urls.First();
     }
@@ -38,5 +41,6 @@ public sealed class ServerFixture : IAsyncLifetime
     }
 }
 
-[CollectionDefinition("sunucu")]
+// Testlerden biri süreç saat dilimini değiştirir: bu koleksiyon başka testlerle aynı anda koşmaz.
+[CollectionDefinition("sunucu", DisableParallelization = true)]
 public sealed class ServerCollection : ICollectionFixture<ServerFixture>;

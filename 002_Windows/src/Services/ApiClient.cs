@@ -75,8 +75,8 @@ public sealed class ApiClient
     {
         try
         {
-            if (!string.IsNullOrEmpty(refreshToken))
-                using (await _http.SendAsync(Request(HttpMethod.Post, "api/auth/logout", new RefreshRequest(refreshToken)))) { }
+            if (Session != null || !string.IsNullOrEmpty(refreshToken))
+                using (await _http.SendAsync(Request(HttpMethod.Post, "api/auth/logout", new RefreshRequest(refreshToken ?? "")))) { }
         }
         catch (Exception ex)
         {
@@ -127,7 +127,7 @@ public sealed class ApiClient
         => ReadAsync<List<FileReportRow>>(HttpMethod.Get, "api/reports/files" + Range(from, to, q));
 
     private static string Range(DateTime from, DateTime to, string? q)
-        => $"?from={from:yyyy-MM-dd}&to={to:yyyy-MM-dd}&q={Uri.EscapeDataString(q?.Trim() ?? "")}";
+        => $"?from={from.Date.ToUniversalTime():o}&to={to.Date.AddDays(1).ToUniversalTime():o}&q={Uri.EscapeDataString(q?.Trim() ?? "")}";
 
     // ---- Yardımcılar ----
 
