@@ -95,6 +95,30 @@ public sealed class ApiTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task Firma_YoneticisiYalnizFirmasiniYonetir_PasifKullaniciGiremez()
+    {
+        var tag = Guid.NewGuid().ToString("N")[..8];
+        string boss = $"yonetici-{tag}@firma.local", member = $"uye-{tag}@firma.local";
+        var admin = await Admin();
+        Assert.Null(await admin.CreateCompanyAsync(new CreateCompanyRequest("Firma " + tag, boss, "Yönetici", "Gecici12345")));
+
+        var companyAdmin = new ApiClient(server.Url);
+        Assert.True(await companyAdmin.LoginAsync(boss, "Gecici12345", false));
+        Assert.True(companyAdmin.IsAdmin && !companyAdmin.IsSystemAdmin);
+        Assert.Null(await companyAdmin.CreateUserAsync(new RegisterUserRequest(member, "Üye", "Gecici12345", null)));
+        var users = await companyAdmin.GetUsersAsync();
+        Assert.Equal([member, boss], users.Select(u => u.Email).Order()); // admin@destek.local ve başka firmalar yok
+        var m = users.Single(u => u.Email == member);
+        Assert.Equal("Sistem yöneticisi rolünü yalnız sistem yöneticisi verebilir.",
+            await companyAdmin.UpdateUserAsync(m.Id, new UpdateUserRequest("Üye", UserRoles.SystemAdmin, true)));
+
+        Assert.Null(await companyAdmin.UpdateUserAsync(m.Id, new UpdateUserRequest("Üye", UserRoles.Member, false)));
+        var api = new ApiClient(server.Url);
+        Assert.False(await api.LoginAsync(member, "Gecici12345", false));
+        Assert.Equal("Hesabınız pasif; yöneticinize başvurun.", api.LoginError);
+    }
+
+    [Fact]
     public async Task Rapor_YerelGeceYarisindanSonrakiOturum_OGununAraligindadir()
     {
         var tz = Environment.GetEnvironmentVariable("TZ");
