@@ -159,11 +159,6 @@ public static class ServerApp
                 d?.MachineName ?? "", d?.OsType ?? OsType.Windows, relay.IsOnline(s.DeviceId), d?.LastSeenAt, company);
         }
 
-        // Düzenlenebilir: kendi kişisel cihazı ya da kendi firmasının şirket cihazı.
-        bool Editable(User u, SavedDevice s) => s.Visibility == DeviceScope.Personal
-            ? s.OwnerId == u.Id
-            : u.CompanyId != null && s.CompanyId == u.CompanyId;
-
         IResult Write(User u, SaveDeviceRequest r, SavedDevice? s)
         {
             var code = (r.DeviceCode ?? "").Replace(" ", "");
@@ -197,11 +192,11 @@ public static class ServerApp
         app.MapPost("/api/devices/saved", (HttpContext c, SaveDeviceRequest r) => Authed(db, c, u => Write(u, r, null)));
 
         app.MapPut("/api/devices/saved/{id:int}", (HttpContext c, int id, SaveDeviceRequest r) => Authed(db, c, u =>
-            db.D.Saved.FirstOrDefault(s => s.Id == id && Editable(u, s)) is { } s ? Write(u, r, s) : Fail(404, "Cihaz bulunamadı.")));
+            db.D.Saved.FirstOrDefault(s => s.Id == id && Store.IsOwn(u, s)) is { } s ? Write(u, r, s) : Fail(404, "Cihaz bulunamadı.")));
 
         app.MapDelete("/api/devices/saved/{id:int}", (HttpContext c, int id) => Authed(db, c, u =>
         {
-            if (db.D.Saved.FirstOrDefault(s => s.Id == id && Editable(u, s)) is not { } s) return Fail(404, "Cihaz bulunamadı.");
+            if (db.D.Saved.FirstOrDefault(s => s.Id == id && Store.IsOwn(u, s)) is not { } s) return Fail(404, "Cihaz bulunamadı.");
             db.D.Saved.Remove(s);
             db.Save();
             return Results.NoContent();

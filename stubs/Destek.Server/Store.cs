@@ -208,15 +208,18 @@ public sealed class Store
         return u != null && CanLogIn(u) ? u : null;
     }
 
+    /// <summary>Kullanıcının kendi kişisel cihazı ya da kendi firmasının şirket cihazı (düzenleyebilir).</summary>
+    public static bool IsOwn(User u, SavedDevice s) => s.Visibility == DeviceScope.Personal
+        ? s.OwnerId == u.Id
+        : u.CompanyId != null && s.CompanyId == u.CompanyId;
+
     /// <summary>
     /// Kullanıcının kayıtlı cihaz listesi: kendi kişisel cihazları ve firmasının şirket cihazları
     /// (CompanyName null); sistem yöneticisine diğer firmaların şirket cihazları da (CompanyName dolu).
     /// </summary>
     public IEnumerable<(SavedDevice S, string? CompanyName)> SavedFor(User u)
     {
-        var own = D.Saved.Where(s => s.Visibility == DeviceScope.Personal
-            ? s.OwnerId == u.Id
-            : u.CompanyId != null && s.CompanyId == u.CompanyId).Select(s => (s, (string?)null));
+        var own = D.Saved.Where(s => IsOwn(u, s)).Select(s => (s, (string?)null));
         if (u.Role != UserRoles.SystemAdmin) return own;
         return own.Concat(D.Saved.Where(s => s.Visibility == DeviceScope.Company && s.CompanyId != u.CompanyId)
             .Select(s => (s, CompanyName(s.CompanyId))));
