@@ -62,8 +62,9 @@ public partial class UsersWindow : Window
         var act = u.IsActive ? "pasifleştirilsin" : "aktifleştirilsin";
         if (MessageBox.Show(this, $"{u.DisplayName} ({u.Email}) {act} mi?", "Onay", MessageBoxButton.YesNo)
             != MessageBoxResult.Yes) return;
-        var error = await App.Api.UpdateUserAsync(u.Id,
-            new UpdateUserRequest(u.DisplayName, u.Role, !u.IsActive));
+        string? error;
+        try { error = await App.Api.UpdateUserAsync(u.Id, new UpdateUserRequest(u.DisplayName, u.Role, !u.IsActive)); }
+        catch (Exception ex) { error = "Sunucuya ulaşılamadı: " + ex.Message; }
         if (error is not null) { MessageBox.Show(this, error, "İşlem yapılamadı"); return; }
         await LoadAsync();
     }
@@ -75,7 +76,9 @@ public partial class UsersWindow : Window
             $"{row.Dto.DisplayName} için geçici şifre (en az 8 karakter). Kullanıcıya iletin; girişten sonra \"Şifremi değiştir\" ile değiştirsin.",
             UserEditWindow.NewPassword());
         if (pw is null) return;
-        var error = await App.Api.ResetPasswordAsync(row.Dto.Id, pw);
+        string? error;
+        try { error = await App.Api.ResetPasswordAsync(row.Dto.Id, pw); }
+        catch (Exception ex) { error = "Sunucuya ulaşılamadı: " + ex.Message; }
         MessageBox.Show(this,
             error ?? $"Şifre sıfırlandı.\n\nE-posta: {row.Dto.Email}\nGeçici şifre: {pw}",
             "Şifre sıfırla");

@@ -69,7 +69,9 @@ public partial class CompaniesWindow : Window
             : $"{d.Name} aktifleştirilsin mi?";
         if (MessageBox.Show(this, msg, "Onay", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
 
-        var result = await App.Api.UpdateCompanyAsync(d.Id, new UpdateCompanyRequest(d.Name, !d.IsActive));
+        string? result;
+        try { result = await App.Api.UpdateCompanyAsync(d.Id, new UpdateCompanyRequest(d.Name, !d.IsActive)); }
+        catch (Exception ex) { result = "Sunucuya ulaşılamadı: " + ex.Message; }
         if (result != null)
         {
             MessageBox.Show(this, result, "İşlem yapılamadı");
