@@ -14,7 +14,7 @@ public record RegisterUserRequest(
 
 public record LoginRequest(string Email, string Password, bool RememberMe = false);
 
-// Token + RefreshToken cift (FAZ A): access token = "token" (JWT), refreshToken
+// Token + RefreshToken cift: access token = "token" (JWT), refreshToken
 // = "refreshToken" (ham refresh token; hesapta sadece hash'i saklanir).
 // Role kullanici seviyesini tasir (0 Üye / 1 Şirket yöneticisi / 2 Sistem yöneticisi).
 public record LoginResponse(string Token, int UserId, string DisplayName, int? CompanyId, byte Role = UserRoles.Member, string RefreshToken = null);

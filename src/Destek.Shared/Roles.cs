@@ -1,7 +1,7 @@
 namespace Destek.Shared;
 
 /// <summary>
-/// Kullanıcı seviyeleri (D449). Sistem 3 düzeyli: Üye / Şirket
+/// Kullanıcı seviyeleri. Sistem 3 düzeyli: Üye / Şirket
 /// yöneticisi / Sistem yöneticisi. Bu sayıların Auth.API ve WebUI'da tek JWT
 /// claim'inden okunup anlam karşılığı tek yerde (paylaşılan assembly) olsun
 /// diye magic sayı yerine kullanılır (DRY).

@@ -2,7 +2,7 @@ using System;
 
 namespace Destek.Shared;
 
-// (D455) Kullanıcı listeleme veri aktarım nesnesi. Auth.API'nin yaydığı
+// Kullanıcı listeleme veri aktarım nesnesi. Auth.API'nin yaydığı
 // GET /api/users JSON'unda adlar camelCase (id, email, role, isActive,
 // createdAt, lastLoginAt); WebUI'de bu isimlerle deserialize edilmesi için
 // konum Shared'de.

@@ -1,6 +1,6 @@
 namespace Destek.Shared;
 
-// D666: Kullanici sifre degistirme istek/cevap modelleri. ChangePasswordRequest
+// Kullanici sifre degistirme istek/cevap modelleri. ChangePasswordRequest
 // govdesi: currentPassword, newPassword, rememberMe. Cevap yeni refresh
 // token'i tasir.
 public record ChangePasswordRequest(string CurrentPassword, string NewPassword, bool RememberMe = false);
