@@ -112,7 +112,7 @@ public static class ServerApp
         {
             lock (db)
             {
-                if (!string.IsNullOrEmpty(r?.RefreshToken)) db.D.RefreshTokens.RemoveAll(t => t.Hash == Store.Sha(r.RefreshToken));
+                if (!string.IsNullOrEmpty(r?.RefreshToken)) db.Data.RefreshTokens.RemoveAll(t => t.Hash == Store.Sha(r.RefreshToken));
                 db.DropAccess(Bearer(c));
                 db.Save();
             }
@@ -146,7 +146,7 @@ public static class ServerApp
                     MachineName = r.MachineName ?? "", OsType = r.OsType, OsVersion = r.OsVersion ?? "",
                     AppVersion = r.AppVersion ?? "", LastSeenAt = DateTime.UtcNow,
                 };
-                db.D.Devices.Add(d);
+                db.Data.Devices.Add(d);
                 db.Save();
                 return Results.Ok(new RegisterDeviceResponse(d.Id, d.Code, secret));
             }
@@ -171,8 +171,8 @@ public static class ServerApp
                 return Fail(400, "Bu cihaz listenizde zaten var.");
             if (s == null)
             {
-                s = new SavedDevice { Id = db.D.Saved.Count == 0 ? 1 : db.D.Saved.Max(x => x.Id) + 1, OwnerId = u.Id };
-                db.D.Saved.Add(s);
+                s = new SavedDevice { Id = db.Data.Saved.Count == 0 ? 1 : db.Data.Saved.Max(x => x.Id) + 1, OwnerId = u.Id };
+                db.Data.Saved.Add(s);
             }
             s.DeviceId = dev.Id;
             s.DisplayName = r.DisplayName.Trim();
@@ -192,12 +192,12 @@ public static class ServerApp
         app.MapPost("/api/devices/saved", (HttpContext c, SaveDeviceRequest r) => Authed(db, c, u => Write(u, r, null)));
 
         app.MapPut("/api/devices/saved/{id:int}", (HttpContext c, int id, SaveDeviceRequest r) => Authed(db, c, u =>
-            db.D.Saved.FirstOrDefault(s => s.Id == id && Store.IsOwn(u, s)) is { } s ? Write(u, r, s) : Fail(404, "Cihaz bulunamadı.")));
+            db.Data.Saved.FirstOrDefault(s => s.Id == id && Store.IsOwn(u, s)) is { } s ? Write(u, r, s) : Fail(404, "Cihaz bulunamadı.")));
 
         app.MapDelete("/api/devices/saved/{id:int}", (HttpContext c, int id) => Authed(db, c, u =>
         {
-            if (db.D.Saved.FirstOrDefault(s => s.Id == id && Store.IsOwn(u, s)) is not { } s) return Fail(404, "Cihaz bulunamadı.");
-            db.D.Saved.Remove(s);
+            if (db.Data.Saved.FirstOrDefault(s => s.Id == id && Store.IsOwn(u, s)) is not { } s) return Fail(404, "Cihaz bulunamadı.");
+            db.Data.Saved.Remove(s);
             db.Save();
             return Results.NoContent();
         }));
@@ -224,13 +224,13 @@ public static class ServerApp
             return db.UserByEmail(email) != null ? "Bu e-posta ile kayıtlı bir kullanıcı var." : null;
         }
 
-        void AddUser(string email, string name, string pw, byte role, int? companyId) => db.D.Users.Add(new User
+        void AddUser(string email, string name, string pw, byte role, int? companyId) => db.Data.Users.Add(new User
         {
-            Id = db.D.Users.Count == 0 ? 1 : db.D.Users.Max(x => x.Id) + 1, Email = email.Trim(), DisplayName = name.Trim(),
+            Id = db.Data.Users.Count == 0 ? 1 : db.Data.Users.Max(x => x.Id) + 1, Email = email.Trim(), DisplayName = name.Trim(),
             PasswordHash = Store.HashPassword(pw), Role = role, CompanyId = companyId, CreatedAt = DateTime.UtcNow,
         });
 
-        app.MapGet("/api/users/colleagues", (HttpContext c) => Authed(db, c, u => Results.Ok(db.D.Users
+        app.MapGet("/api/users/colleagues", (HttpContext c) => Authed(db, c, u => Results.Ok(db.Data.Users
             .Where(x => x.IsActive && (u.Role == SystemAdmin || (u.CompanyId == null ? x.Id == u.Id : x.CompanyId == u.CompanyId)))
             .Select(x =>
             {
@@ -239,7 +239,7 @@ public static class ServerApp
             }).ToList())));
 
         app.MapGet("/api/users", (HttpContext c) => Authed(db, c, u =>
-            u.Role == Member ? Forbidden : Results.Ok(db.D.Users.Where(x => Manages(u, x)).Select(Dto).ToList())));
+            u.Role == Member ? Forbidden : Results.Ok(db.Data.Users.Where(x => Manages(u, x)).Select(Dto).ToList())));
 
         app.MapPost("/api/users", (HttpContext c, RegisterUserRequest r) => Authed(db, c, u =>
         {
@@ -286,21 +286,21 @@ public static class ServerApp
             return Results.Ok();
         }));
 
-        app.MapGet("/api/companies", (HttpContext c) => Authed(db, c, u => u.Role == Member ? Forbidden : Results.Ok(db.D.Companies
+        app.MapGet("/api/companies", (HttpContext c) => Authed(db, c, u => u.Role == Member ? Forbidden : Results.Ok(db.Data.Companies
             .Where(x => u.Role == SystemAdmin || x.Id == u.CompanyId).OrderBy(x => x.Name)
             .Select(x => new CompanyDto(x.Id, x.Name, x.IsActive)).ToList())));
 
-        app.MapGet("/api/companies/summary", (HttpContext c) => Authed(db, c, u => u.Role != SystemAdmin ? Forbidden : Results.Ok(db.D.Companies
+        app.MapGet("/api/companies/summary", (HttpContext c) => Authed(db, c, u => u.Role != SystemAdmin ? Forbidden : Results.Ok(db.Data.Companies
             .OrderBy(x => x.Name).Select(x =>
             {
-                var users = db.D.Users.Where(y => y.CompanyId == x.Id).ToList();
+                var users = db.Data.Users.Where(y => y.CompanyId == x.Id).ToList();
                 return new CompanySummaryDto(x.Id, x.Name, x.IsActive, x.CreatedAt, users.Count, users.Count(y => y.IsActive),
                     string.Join(", ", users.Where(y => y.Role == CompanyAdmin).Select(y => y.DisplayName)));
             }).ToList())));
 
         string? CompanyNameError(string? name, int id) =>
             string.IsNullOrWhiteSpace(name) ? "Firma adı gerekli."
-            : db.D.Companies.Any(x => x.Id != id && x.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase)) ? "Bu adla bir firma zaten var."
+            : db.Data.Companies.Any(x => x.Id != id && x.Name.Equals(name.Trim(), StringComparison.OrdinalIgnoreCase)) ? "Bu adla bir firma zaten var."
             : null;
 
         app.MapPost("/api/companies", (HttpContext c, CreateCompanyRequest r) => Authed(db, c, u =>
@@ -312,9 +312,9 @@ public static class ServerApp
             if (withAdmin && NewUserError(r.AdminEmail, r.AdminName, r.AdminPassword) is { } adminErr) return Fail(400, adminErr);
             var co = new Company
             {
-                Id = db.D.Companies.Count == 0 ? 1 : db.D.Companies.Max(x => x.Id) + 1, Name = r.Name.Trim(), CreatedAt = DateTime.UtcNow,
+                Id = db.Data.Companies.Count == 0 ? 1 : db.Data.Companies.Max(x => x.Id) + 1, Name = r.Name.Trim(), CreatedAt = DateTime.UtcNow,
             };
-            db.D.Companies.Add(co);
+            db.Data.Companies.Add(co);
             if (withAdmin) AddUser(r.AdminEmail!, r.AdminName!, r.AdminPassword!, CompanyAdmin, co.Id);
             db.Save();
             return Results.Ok();
@@ -327,7 +327,7 @@ public static class ServerApp
             if (CompanyNameError(r.Name, id) is { } err) return Fail(400, err);
             co.Name = r.Name.Trim();
             co.IsActive = r.IsActive;
-            if (!co.IsActive) foreach (var x in db.D.Users.Where(x => x.CompanyId == id)) db.RevokeUser(x.Id);
+            if (!co.IsActive) foreach (var x in db.Data.Users.Where(x => x.CompanyId == id)) db.RevokeUser(x.Id);
             db.Save();
             return Results.Ok();
         }));
@@ -338,7 +338,7 @@ public static class ServerApp
     private static void MapReports(WebApplication app, Store db, Relay relay)
     {
         // Üye kendi oturumlarını, şirket yöneticisi firmasınınkileri, sistem yöneticisi hepsini görür.
-        IEnumerable<SessionRecord> Visible(User u) => db.D.Sessions.Where(r => u.Role == UserRoles.SystemAdmin || r.UserId == u.Id
+        IEnumerable<SessionRecord> Visible(User u) => db.Data.Sessions.Where(r => u.Role == UserRoles.SystemAdmin || r.UserId == u.Id
             || (u.Role == UserRoles.CompanyAdmin && u.CompanyId != null && r.CompanyId == u.CompanyId));
 
         static bool Range(string? from, string? to, out DateTime a, out DateTime z)
@@ -364,7 +364,7 @@ public static class ServerApp
         app.MapGet("/api/reports/sessions", (HttpContext c, string? from, string? to, string? q) => Authed(db, c, u =>
         {
             if (!Range(from, to, out var a, out var z)) return Fail(400, BadDate);
-            var files = db.D.Files.ToLookup(f => f.SessionId);
+            var files = db.Data.Files.ToLookup(f => f.SessionId);
             return Results.Ok(Visible(u).Where(r => r.StartedAt >= a && r.StartedAt < z)
                 .Where(r => Match(q, r.UserName, r.CompanyName, r.ViewerCode, r.HostCode, r.HostMachine)
                     || files[r.Id].Any(f => Match(q, f.FileName)))
@@ -378,7 +378,7 @@ public static class ServerApp
         {
             if (!Range(from, to, out var a, out var z)) return Fail(400, BadDate);
             var sessions = Visible(u).ToDictionary(r => r.Id);
-            return Results.Ok(db.D.Files.Where(f => f.At >= a && f.At < z && sessions.ContainsKey(f.SessionId))
+            return Results.Ok(db.Data.Files.Where(f => f.At >= a && f.At < z && sessions.ContainsKey(f.SessionId))
                 .Select(f => (f, r: sessions[f.SessionId]))
                 .Where(x => Match(q, x.r.UserName, x.r.CompanyName, x.r.ViewerCode, x.r.HostCode, x.r.HostMachine, x.f.FileName))
                 .OrderByDescending(x => x.f.At).Take(2000)

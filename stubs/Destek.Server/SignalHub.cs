@@ -311,7 +311,7 @@ public sealed class Relay(Store db, Updates updates, IHubContext<SignalHub> hub)
                 Id = p.Sid, StartedAt = DateTime.UtcNow, UserId = u?.Id, UserName = u?.DisplayName, CompanyId = u?.CompanyId,
                 CompanyName = p.ViewerCompany, ViewerCode = p.Viewer.Code, HostCode = p.Target.Code, HostMachine = p.Target.MachineName,
             };
-            db.D.Sessions.Add(rec);
+            db.Data.Sessions.Add(rec);
             db.Save();
             _live[p.Sid] = new Live(p.Sid, p.Viewer, host, rec);
             losers = _conns.Values.Where(a => a.Role == Agent && a.Sid == p.Sid && a.Id != host.Id).Select(a => a.Id).ToList();
@@ -379,12 +379,12 @@ public sealed class Relay(Store db, Updates updates, IHubContext<SignalHub> hub)
     {
         lock (db)
         {
-            var rec = _live.TryGetValue(sid, out var s) ? s.Rec : db.D.Sessions.FindLast(r => r.Id == sid);
+            var rec = _live.TryGetValue(sid, out var s) ? s.Rec : db.Data.Sessions.FindLast(r => r.Id == sid);
             if (Caller(connId) is not { } c || rec == null) return;
             // 1: dosya host'a geldi (host kaydetti), 2: viewer'a geldi.
             byte dir = c.Code == rec.HostCode ? (byte)1 : c.Code == rec.ViewerCode ? (byte)2 : (byte)0;
             if (dir == 0) return;
-            db.D.Files.Add(new FileRecord { SessionId = sid, At = DateTime.UtcNow, Direction = dir, FileName = name ?? "", Size = size });
+            db.Data.Files.Add(new FileRecord { SessionId = sid, At = DateTime.UtcNow, Direction = dir, FileName = name ?? "", Size = size });
             db.Save();
         }
     }

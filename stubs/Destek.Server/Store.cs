@@ -104,12 +104,12 @@ public sealed class Store
     private static readonly JsonSerializerOptions FileJson = new() { WriteIndented = true };
     private readonly string _file;
     private readonly Dictionary<string, (int UserId, DateTime Expires)> _access = [];
-    public StoreData D { get; }
+    public StoreData Data { get; }
 
     public Store(string file)
     {
         _file = file;
-        D = File.Exists(file) ? JsonSerializer.Deserialize<StoreData>(File.ReadAllText(file)) ?? new() : new();
+        Data = File.Exists(file) ? JsonSerializer.Deserialize<StoreData>(File.ReadAllText(file)) ?? new() : new();
     }
 
     public void Save()
@@ -117,7 +117,7 @@ public sealed class Store
         var dir = Path.GetDirectoryName(Path.GetFullPath(_file))!;
         Directory.CreateDirectory(dir);
         var tmp = _file + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(D, FileJson));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(Data, FileJson));
         File.Move(tmp, _file, true);
     }
 
@@ -142,11 +142,11 @@ public sealed class Store
         return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[1]));
     }
 
-    public Device? DeviceById(Guid id) => D.Devices.FirstOrDefault(d => d.Id == id);
-    public Device? DeviceByCode(string? code) { code = code?.Replace(" ", ""); return D.Devices.FirstOrDefault(d => d.Code == code); }
-    public User? UserById(int id) => D.Users.FirstOrDefault(u => u.Id == id);
-    public User? UserByEmail(string email) => D.Users.FirstOrDefault(u => u.Email.Equals(email.Trim(), StringComparison.OrdinalIgnoreCase));
-    public Company? CompanyById(int? id) => id == null ? null : D.Companies.FirstOrDefault(c => c.Id == id);
+    public Device? DeviceById(Guid id) => Data.Devices.FirstOrDefault(d => d.Id == id);
+    public Device? DeviceByCode(string? code) { code = code?.Replace(" ", ""); return Data.Devices.FirstOrDefault(d => d.Code == code); }
+    public User? UserById(int id) => Data.Users.FirstOrDefault(u => u.Id == id);
+    public User? UserByEmail(string email) => Data.Users.FirstOrDefault(u => u.Email.Equals(email.Trim(), StringComparison.OrdinalIgnoreCase));
+    public Company? CompanyById(int? id) => id == null ? null : Data.Companies.FirstOrDefault(c => c.Id == id);
     public string? CompanyName(int? id) => CompanyById(id)?.Name;
 
     /// <summary>Giriş yapabilir mi: kullanıcı ve (varsa) firması aktif.</summary>
@@ -173,8 +173,8 @@ public sealed class Store
     public string IssueRefresh(int userId)
     {
         var t = Random();
-        D.RefreshTokens.RemoveAll(r => r.ExpiresAt < DateTime.UtcNow);
-        D.RefreshTokens.Add(new RefreshToken { Hash = Sha(t), UserId = userId, ExpiresAt = DateTime.UtcNow.AddDays(30) });
+        Data.RefreshTokens.RemoveAll(r => r.ExpiresAt < DateTime.UtcNow);
+        Data.RefreshTokens.Add(new RefreshToken { Hash = Sha(t), UserId = userId, ExpiresAt = DateTime.UtcNow.AddDays(30) });
         return t;
     }
 
@@ -182,9 +182,9 @@ public sealed class Store
     public User? TakeRefresh(string? token)
     {
         if (string.IsNullOrEmpty(token)) return null;
-        var r = D.RefreshTokens.FirstOrDefault(x => x.Hash == Sha(token));
+        var r = Data.RefreshTokens.FirstOrDefault(x => x.Hash == Sha(token));
         if (r == null) return null;
-        D.RefreshTokens.Remove(r);
+        Data.RefreshTokens.Remove(r);
         var u = UserById(r.UserId);
         return r.ExpiresAt > DateTime.UtcNow && u != null && CanLogIn(u) ? u : null;
     }
@@ -192,7 +192,7 @@ public sealed class Store
     /// <summary>Kullanıcının tüm oturumlarını kapatır (refresh ve, istenirse, erişim token'ları).</summary>
     public void RevokeUser(int userId, string? keepAccess = null)
     {
-        D.RefreshTokens.RemoveAll(r => r.UserId == userId);
+        Data.RefreshTokens.RemoveAll(r => r.UserId == userId);
         foreach (var k in _access.Where(a => a.Value.UserId == userId && a.Key != keepAccess).Select(a => a.Key).ToList())
             _access.Remove(k);
     }
@@ -219,17 +219,17 @@ public sealed class Store
     /// </summary>
     public IEnumerable<(SavedDevice S, string? CompanyName)> SavedFor(User u)
     {
-        var own = D.Saved.Where(s => IsOwn(u, s)).Select(s => (s, (string?)null));
+        var own = Data.Saved.Where(s => IsOwn(u, s)).Select(s => (s, (string?)null));
         if (u.Role != UserRoles.SystemAdmin) return own;
-        return own.Concat(D.Saved.Where(s => s.Visibility == DeviceScope.Company && s.CompanyId != u.CompanyId)
+        return own.Concat(Data.Saved.Where(s => s.Visibility == DeviceScope.Company && s.CompanyId != u.CompanyId)
             .Select(s => (s, CompanyName(s.CompanyId))));
     }
 
     /// <summary>İlk sistem yöneticisi: hiç kullanıcı yokken ayarlardan oluşturulur.</summary>
     public void SeedAdmin(string email, string password, string name)
     {
-        if (D.Users.Count > 0) return;
-        D.Users.Add(new User
+        if (Data.Users.Count > 0) return;
+        Data.Users.Add(new User
         {
             Id = 1, Email = email, DisplayName = name, PasswordHash = HashPassword(password),
             Role = UserRoles.SystemAdmin, CreatedAt = DateTime.UtcNow,

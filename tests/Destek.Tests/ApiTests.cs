@@ -132,8 +132,8 @@ public sealed class ApiTests(ServerFixture server)
             var at = new DateTime(2026, 12, 9, 22, 30, 0, DateTimeKind.Utc); // yerel 10.12 01:30
             lock (server.Store)
             {
-                server.Store.D.Sessions.Add(new SessionRecord { Id = sid, StartedAt = at, UserName = "Test", HostCode = host });
-                server.Store.D.Files.Add(new FileRecord { SessionId = sid, At = at, Direction = 1, FileName = "a.txt" });
+                server.Store.Data.Sessions.Add(new SessionRecord { Id = sid, StartedAt = at, UserName = "Test", HostCode = host });
+                server.Store.Data.Files.Add(new FileRecord { SessionId = sid, At = at, Direction = 1, FileName = "a.txt" });
             }
             DateTime day10 = new(2026, 12, 10), day9 = new(2026, 12, 9); // DatePicker gibi: yerel gün
             Assert.Equal(sid, Assert.Single(await api.GetSessionReportAsync(day10, day10, host)).Id);

@@ -15,7 +15,7 @@ public sealed class ConnectTests(ServerFixture server) : IAsyncLifetime
     private readonly List<SignalClient> _clients = [];
 
     // Kayıt olur (ya da verilen kimlikle) bağlanır; otp verilirse MainWindow.OnIncoming gibi ön yetkiliyi ve şifreyi kabul eder.
-    private async Task<(SignalClient C, DeviceIdentity Id)> Online(string? otp = null, string role = "ui",
+    private async Task<(SignalClient C, DeviceIdentity Id)> Online(string? otp = null, string role = ConnectionRoles.Ui,
         DeviceIdentity? id = null, Guid? sessionId = null)
     {
         if (id == null)
@@ -130,7 +130,7 @@ public sealed class ConnectTests(ServerFixture server) : IAsyncLifetime
     public async Task CtrlAltDel_YenidenBaslat_CihazDonunceYeniOturum()
     {
         var (host, tid) = await Online(Otp);
-        var (service, _) = await Online(role: "service", id: tid);
+        var (service, _) = await Online(role: ConnectionRoles.Service, id: tid);
         var (viewer, _) = await Online();
         var sas = Tcs<Guid>();
         var safe = Tcs<bool>();
@@ -161,7 +161,7 @@ public sealed class ConnectTests(ServerFixture server) : IAsyncLifetime
     [Fact]
     public async Task Hizmet_WindowsOturumunuBaglananaSorar_AgentHostOlur()
     {
-        var (service, tid) = await Online(role: "service");
+        var (service, tid) = await Online(role: ConnectionRoles.Service);
         var (viewer, _) = await Online();
         List<WinSessionInfo> sessions = [new(1, "ali", true), new(2, "veli", false)];
         viewer.ChooseWinSessionHandler = r => Task.FromResult(r.Sessions.Single(s => s.User == "veli").Id);
@@ -169,7 +169,7 @@ public sealed class ConnectTests(ServerFixture server) : IAsyncLifetime
         async Task Launch(IncomingConnection m) // ServiceRunner.OnIncomingAsync, ardından agent (AgentMode)
         {
             chosen.TrySetResult(await service.ChooseWinSessionAsync(m.SessionId, sessions));
-            await Online(role: "agent", id: tid, sessionId: m.SessionId);
+            await Online(role: ConnectionRoles.Agent, id: tid, sessionId: m.SessionId);
         }
         service.IncomingConnection += m => _ = m.PreAuthorized ? Launch(m) : Task.CompletedTask;
         Assert.Null(await service.SetUnattendedAsync("sabit-sifre-2", false));
