@@ -23,8 +23,8 @@ public partial class App : Application
         Api = new ApiClient(Config.ServerUrl);
         Signal = new SignalClient(Config.ServerUrl);
 
-        var argh = e.Args;
-        var mode = argh.Length > 0 ? argh[0].ToLowerInvariant() : "";
+        var args = e.Args;
+        var mode = args.Length > 0 ? args[0].ToLowerInvariant() : "";
 
         DispatcherUnhandledException += (_, ex) =>
         {
@@ -47,12 +47,12 @@ public partial class App : Application
                 new ServiceRunner().Start();
                 return;
             case "--agent":
-                AgentMode.Start(argh);
+                AgentMode.Start(args);
                 return;
             case "--install-service":
             {
-                int i = Array.FindIndex(argh, a => a.Equals("--server", StringComparison.OrdinalIgnoreCase));
-                Shutdown(ServiceInstaller.Install(i >= 0 && i + 1 < argh.Length ? argh[i + 1] : null));
+                int i = Array.FindIndex(args, a => a.Equals("--server", StringComparison.OrdinalIgnoreCase));
+                Shutdown(ServiceInstaller.Install(i >= 0 && i + 1 < args.Length ? args[i + 1] : null));
                 return;
             }
             case "--uninstall-service":
@@ -70,11 +70,11 @@ public partial class App : Application
 
         AppLog.Info($"Arayüz başladı, sürüm {typeof(App).Assembly.GetName().Version}, " +
                     $"sunucu {Config.ServerUrl} ({Config.Source}), {Environment.ProcessPath}");
-        StartInTray = argh.Any(a => a.Equals("--tray", StringComparison.OrdinalIgnoreCase));
-        var popup = new UpdateWindow(StartInTray);
+        StartInTray = args.Any(a => a.Equals("--tray", StringComparison.OrdinalIgnoreCase));
+        var updateWindow = new UpdateWindow(StartInTray);
         if (!StartInTray)
         {
-            popup.Show();
+            updateWindow.Show();
         }
     }
 

@@ -57,7 +57,7 @@ public static class AgentMode
         // Agent connections do not reconnect automatically; try up to three times.
         for (var attempt = 0; ; attempt++)
         {
-            try { await App.Signal.ConnectAsync(id, () => null!, "agent", _sessionId); break; }
+            try { await App.Signal.ConnectAsync(id, () => null!, ConnectionRoles.Agent, _sessionId); break; }
             catch (Exception ex)
             {
                 AppLog.Warn($"Agent bağlanamadı ({attempt + 1}): {ex.Message}");
@@ -76,7 +76,7 @@ public static class AgentMode
             try { await App.Signal.ApprovalShownAsync(_sessionId); } catch (Exception ex) { AppLog.Warn("ApprovalShown: " + ex.Message); }
             var accepted = await pending;
             AppLog.Info("Kullanıcı yanıtı: " + (accepted ? "kabul" : "ret"));
-            try { await App.Signal.RespondAsync(_sessionId, accepted, accepted ? null : "rejected"); } catch { }
+            try { await App.Signal.RespondAsync(_sessionId, accepted, accepted ? null : RejectReasons.Rejected); } catch { }
             if (!accepted) { Exit("Kullanıcı reddetti"); return; }
         }
 

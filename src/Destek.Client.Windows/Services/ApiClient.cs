@@ -32,8 +32,8 @@ public sealed class ApiClient
 
     // ---- Cihaz ----
 
-    public async Task<RegisterDeviceResponse> RegisterDeviceAsync()
-        => await ReadAsync<RegisterDeviceResponse>(HttpMethod.Post, "api/devices/register", new RegisterDeviceRequest(
+    public Task<RegisterDeviceResponse> RegisterDeviceAsync()
+        => ReadAsync<RegisterDeviceResponse>(HttpMethod.Post, "api/devices/register", new RegisterDeviceRequest(
             Environment.MachineName, OsType.Windows, Environment.OSVersion.VersionString, UpdateService.Current.ToString(3)));
 
     // ---- Giriş ----

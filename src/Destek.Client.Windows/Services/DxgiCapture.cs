@@ -90,9 +90,7 @@ public sealed class DxgiCapture : IDisposable
     /// <param name="timeoutMs">Yeni çerçeve gelmezse en fazla bu kadar bekler.</param>
     public Result Acquire(byte[] buffer, int timeoutMs)
     {
-        Vortice.Direct3D11.MappedSubresource map;
-        IDXGIResource? res = null;
-        SharpGen.Runtime.Result r = _dup.AcquireNextFrame((uint)timeoutMs, out OutduplFrameInfo info, out res);
+        var r = _dup.AcquireNextFrame((uint)timeoutMs, out OutduplFrameInfo info, out IDXGIResource? res);
 
         if (r.Code == ResultCode.WaitTimeout.Code) return Result.NoChange;
         if (r.Failure) return Result.Lost;   // erişim kaybı, mod değişimi → yeniden kur
@@ -104,7 +102,7 @@ public sealed class DxgiCapture : IDisposable
             using (var tex = res!.QueryInterface<ID3D11Texture2D>())
                 _context.CopyResource(_staging, tex);
 
-            map = _context.Map(_staging, 0, MapMode.Read, MapFlags.None);
+            var map = _context.Map(_staging, 0, MapMode.Read, MapFlags.None);
             try
             {
                 int rowBytes = Width * 4;

@@ -91,7 +91,7 @@ public sealed class ServiceRunner
                 try
                 {
                     _id ??= await LoadOrRegisterAsync();
-                    await App.Signal.ConnectAsync(_id, () => null!, "service");
+                    await App.Signal.ConnectAsync(_id, () => null!, ConnectionRoles.Service);
                     if (ct.IsCancellationRequested)
                     {
                         await App.Signal.DisconnectAsync(); // bağlanırken hizmet durduruldu

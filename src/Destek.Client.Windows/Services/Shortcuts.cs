@@ -27,10 +27,10 @@ public static class Shortcuts
                        ?? throw new InvalidOperationException("WScript.Shell bulunamadı");
             shell = Activator.CreateInstance(type)!;
             link = ((dynamic)shell).CreateShortcut(path);
-            dynamic l = link!;
-            l.TargetPath = target;
-            l.WorkingDirectory = Path.GetDirectoryName(target) ?? "";
-            l.Save();
+            dynamic shortcut = link;
+            shortcut.TargetPath = target;
+            shortcut.WorkingDirectory = Path.GetDirectoryName(target) ?? "";
+            shortcut.Save();
             AppLog.Info($"Masaüstü kısayolu oluşturuldu: {path} → {target}");
             return true;
         }

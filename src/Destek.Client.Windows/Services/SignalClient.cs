@@ -31,34 +31,34 @@ public sealed class SignalClient
     public bool IsConnected => _hub?.State == HubConnectionState.Connected;
 
     /// <summary>role: "ui" veya "agent" (agent, oturum kimliği ile bağlanır).</summary>
-    public async Task ConnectAsync(DeviceIdentity id, Func<string> tokenProvider, string role = "ui", Guid? sessionId = null)
+    public async Task ConnectAsync(DeviceIdentity id, Func<string> tokenProvider, string role = ConnectionRoles.Ui, Guid? sessionId = null)
     {
         var old = _hub; _hub = null;
         if (old != null) await old.DisposeAsync();
 
-        var url = $"{_url.TrimEnd('/')}/hubs/signal?deviceId={id.DeviceId}&deviceSecret={Uri.EscapeDataString(id.DeviceSecret)}&role={role}&ver={UpdateService.Current.ToString(3)}";
+        var url = $"{_url.TrimEnd('/')}{HubNames.SignalHub}?deviceId={id.DeviceId}&deviceSecret={Uri.EscapeDataString(id.DeviceSecret)}&role={role}&ver={UpdateService.Current.ToString(3)}";
         if (sessionId != null) url += $"&sessionId={sessionId}";
         var b = new HubConnectionBuilder()
             .WithUrl(url, o => o.AccessTokenProvider = () => Task.FromResult(tokenProvider())!)
             .AddMessagePackProtocol();
         // Agent connections do not reconnect automatically.
-        if (role != "agent") b = b.WithAutomaticReconnect();
+        if (role != ConnectionRoles.Agent) b = b.WithAutomaticReconnect();
         var hub = _hub = b.Build();
 
-        hub.On<IncomingConnection>("IncomingConnection", m => IncomingConnection?.Invoke(m));
-        hub.On<SessionStarted>("SessionStarted", m => SessionStarted?.Invoke(m));
-        hub.On<SessionEnded>("SessionEnded", m => SessionEnded?.Invoke(m));
-        hub.On<Guid, byte[]>("Packet", (s, p) => PacketReceived?.Invoke(s, p));
-        hub.On<DeviceStatusChanged>("DeviceStatusChanged", m => DeviceStatusChanged?.Invoke(m));
-        hub.On<UserStatusChanged>("UserStatusChanged", m => UserStatusChanged?.Invoke(m));
-        hub.On<Guid>("SendSas", s => SendSasRequested?.Invoke(s));
-        hub.On<bool, string>("Restart", async safe =>
+        hub.On<IncomingConnection>(ClientMethods.IncomingConnection, m => IncomingConnection?.Invoke(m));
+        hub.On<SessionStarted>(ClientMethods.SessionStarted, m => SessionStarted?.Invoke(m));
+        hub.On<SessionEnded>(ClientMethods.SessionEnded, m => SessionEnded?.Invoke(m));
+        hub.On<Guid, byte[]>(ClientMethods.Packet, (s, p) => PacketReceived?.Invoke(s, p));
+        hub.On<DeviceStatusChanged>(ClientMethods.DeviceStatusChanged, m => DeviceStatusChanged?.Invoke(m));
+        hub.On<UserStatusChanged>(ClientMethods.UserStatusChanged, m => UserStatusChanged?.Invoke(m));
+        hub.On<Guid>(ClientMethods.SendSas, s => SendSasRequested?.Invoke(s));
+        hub.On<bool, string>(ClientMethods.Restart, async safe =>
         {
             var h = RestartHandler; return h != null ? await h(safe) : "Bu bilgisayar uzaktan yeniden başlatmayı desteklemiyor.";
         });
-        hub.On<ConnectProgress>("ConnectProgress", m => ConnectProgress?.Invoke(m));
-        hub.On("CheckUpdate", () => CheckUpdateRequested?.Invoke());
-        hub.On<ChooseWinSessionRequest, int>("ChooseWinSession", async r =>
+        hub.On<ConnectProgress>(ClientMethods.ConnectProgress, m => ConnectProgress?.Invoke(m));
+        hub.On(ClientMethods.CheckUpdate, () => CheckUpdateRequested?.Invoke());
+        hub.On<ChooseWinSessionRequest, int>(ClientMethods.ChooseWinSession, async r =>
         {
             var h = ChooseWinSessionHandler; return h != null ? await h(r)
                 : (r.Sessions.FirstOrDefault(s => s.Console) ?? r.Sessions[0]).Id;
@@ -68,7 +68,7 @@ public sealed class SignalClient
         // Only report closure of the current hub; a replaced or disposed hub is ignored.
         hub.Closed += ex => { if (ReferenceEquals(hub, _hub)) { AppLog.Warn($"Sunucu bağlantısı kapandı ({role}): {ex?.Message}"); StatusChanged?.Invoke("Sunucu bağlantısı yok"); Disconnected?.Invoke(ex); } return Task.CompletedTask; };
 
-        using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20));//20秒内没能连上服务器时抛异常退出
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)); // 20 sn içinde bağlanılamazsa hata fırlatılır
         await hub.StartAsync(cts.Token);
         AppLog.Info($"Sunucuya bağlandı ({role}) {_url}");
         StatusChanged?.Invoke("Hazır");

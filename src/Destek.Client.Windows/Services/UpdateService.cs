@@ -323,12 +323,12 @@ public static class UpdateService
     }
 
     /// <summary>Scripti dosyaya yaz ve pencere olmadan çalıştır.</summary>
-    private static void RunHiddenScript(string ps, string? script = null)
+    private static void RunHiddenScript(string ps, string? scriptPath = null)
     {
-        script ??= Path.Combine(Path.GetTempPath(), "eltaZa-update.ps1");
-        File.WriteAllText(script, ps, new System.Text.UTF8Encoding(true));
+        scriptPath ??= Path.Combine(Path.GetTempPath(), "eltaZa-update.ps1");
+        File.WriteAllText(scriptPath, ps, new System.Text.UTF8Encoding(true));
         Process.Start(new ProcessStartInfo("powershell.exe",
-            $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{script}\"")
+            $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{scriptPath}\"")
         { UseShellExecute = false, CreateNoWindow = true });
     }
 

@@ -57,8 +57,7 @@ internal static class Win32
 
     public static bool IsCurrentProcessElevated()
     {
-        var p = GetCurrentProcess();
-        if (!OpenProcessToken(p, TOKEN_QUERY, out var t))
+        if (!OpenProcessToken(GetCurrentProcess(), TOKEN_QUERY, out var t))
             return false;
         try
         {

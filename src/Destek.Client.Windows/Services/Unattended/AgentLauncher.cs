@@ -26,12 +26,12 @@ public static class AgentLauncher
         var sessions = Win32.Sessions();
         foreach (var s in sessions)
             AppLog.Info($"Oturum {s.Id} {s.Name} {s.State} kullanıcı={s.User ?? "-"}");
-        if (console != uint.MaxValue && sessions.Any(s => s.Id == console && s.User != null && s.State == Win32.WtsState.Active))
+        if (console != Win32.INVALID_SESSION && sessions.Any(s => s.Id == console && s.User != null && s.State == Win32.WtsState.Active))
             return console;
         var other = sessions.FirstOrDefault(s => s.Id != 0 && s.Id != console && s.State == Win32.WtsState.Active && s.User != null);
         if (other.User != null)
             return other.Id;
-        return console != uint.MaxValue ? console : 1u;
+        return console != Win32.INVALID_SESSION ? console : 1u;
     }
 
     /// <summary>
@@ -130,7 +130,7 @@ public static class AgentLauncher
                 return true;
             }
 
-            var sessionId2 = windowsSession ?? ChooseSession();
+            var winSession = windowsSession ?? ChooseSession();
             if (!Win32.OpenProcessToken(Win32.GetCurrentProcess(),
                     Win32.TOKEN_DUPLICATE | Win32.TOKEN_ASSIGN_PRIMARY | Win32.TOKEN_QUERY |
                     Win32.TOKEN_ADJUST_DEFAULT | Win32.TOKEN_ADJUST_SESSIONID, out var token))
@@ -141,8 +141,7 @@ public static class AgentLauncher
             {
                 if (!Win32.DuplicateTokenEx(token, Win32.MAXIMUM_ALLOWED, IntPtr.Zero, 2, 1, out primary))
                     throw new System.ComponentModel.Win32Exception();
-                var sid = sessionId2;
-                if (!Win32.SetTokenInformation(primary, Win32.TokenSessionId, ref sid, 4))
+                if (!Win32.SetTokenInformation(primary, Win32.TokenSessionId, ref winSession, 4))
                     throw new System.ComponentModel.Win32Exception();
 
                 Win32.CreateEnvironmentBlock(out env, primary, false);
@@ -154,7 +153,7 @@ public static class AgentLauncher
                     throw new System.ComponentModel.Win32Exception();
                 Win32.CloseHandle(pi.hThread);
                 Win32.CloseHandle(pi.hProcess);
-                AppLog.Info($"Agent oturum {sessionId2} içinde başlatıldı (pid {pi.dwProcessId})");
+                AppLog.Info($"Agent oturum {winSession} içinde başlatıldı (pid {pi.dwProcessId})");
                 Launched[pi.dwProcessId] = 0;
                 return true;
             }

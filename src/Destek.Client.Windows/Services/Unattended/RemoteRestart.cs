@@ -123,7 +123,7 @@ public static class RemoteRestart
 
     internal static (int Code, string Output) Run(string exe, params string[] args)
     {
-        var psi = new ProcessStartInfo(System.IO.Path.Combine(Environment.SystemDirectory, exe))
+        var psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, exe))
         {
             UseShellExecute = false, CreateNoWindow = true,
             RedirectStandardOutput = true, RedirectStandardError = true
