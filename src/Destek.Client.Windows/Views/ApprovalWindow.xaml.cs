@@ -61,7 +61,7 @@ public partial class ApprovalWindow : Window
             // sayılmasını sağlayan klasik atlatma.
             keybd_event(0x12, 0, 0, UIntPtr.Zero);
             SetForegroundWindow(h);
-            keybd_event(0x12, 0, 2, UIntPtr.Zero);
+            keybd_event(0x12, 0, Native.Win32.KEYEVENTF_KEYUP, UIntPtr.Zero);
             Activate();
         }
 

@@ -21,7 +21,7 @@ public partial class CompanyEditWindow : Window
         {
             Title = "Firma ekle";
             ActiveCheck.Visibility = Visibility.Collapsed;
-            PasswordBox.Text = UserEditWindow.NewPassword();
+            TempPasswordText.Text = UserEditWindow.NewPassword();
         }
         else
         {
@@ -34,7 +34,7 @@ public partial class CompanyEditWindow : Window
         Loaded += (_, _) => NameBox.Focus();
     }
 
-    private void Generate_Click(object sender, RoutedEventArgs e) => PasswordBox.Text = UserEditWindow.NewPassword();
+    private void Generate_Click(object sender, RoutedEventArgs e) => TempPasswordText.Text = UserEditWindow.NewPassword();
 
     private void ShowError(string msg)
     {
@@ -75,17 +75,17 @@ public partial class CompanyEditWindow : Window
                     ShowError("Firma yöneticisinin adı ve e-postası gerekli (ya da ikisini de boş bırakın).");
                     return;
                 }
-                if (withAdmin && PasswordBox.Text.Length < 8)
+                if (withAdmin && TempPasswordText.Text.Length < 8)
                 {
                     ShowError("Şifre en az 8 karakter olmalı.");
                     return;
                 }
 
                 err = await App.Api.CreateCompanyAsync(withAdmin
-                    ? new CreateCompanyRequest(name, adminEmail, adminName, PasswordBox.Text)
+                    ? new CreateCompanyRequest(name, adminEmail, adminName, TempPasswordText.Text)
                     : new CreateCompanyRequest(name));
                 if (err == null && withAdmin)
-                    CreatedLoginInfo = $"Firma: {name}\nYönetici: {adminName}\nE-posta: {adminEmail}\nGeçici şifre: {PasswordBox.Text}\n\n" +
+                    CreatedLoginInfo = $"Firma: {name}\nYönetici: {adminName}\nE-posta: {adminEmail}\nGeçici şifre: {TempPasswordText.Text}\n\n" +
                                        "Programı açıp bu bilgilerle giriş yapmalı ve \"Şifremi değiştir\" ile şifresini değiştirmeli.";
             }
 

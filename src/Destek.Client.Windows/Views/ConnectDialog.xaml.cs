@@ -55,11 +55,11 @@ public partial class ConnectDialog : Window
             if (!_waiting || PasswordBox.Password.Length > 0) return;
             StatusText.Text = p.Stage switch
             {
-                "sent" => "İstek iletildi, karşı tarafın onayı bekleniyor...",
-                "shown" => "Karşıda onay penceresi açıldı, yanıt bekleniyor...",
+                ConnectStages.Sent => "İstek iletildi, karşı tarafın onayı bekleniyor...",
+                ConnectStages.Shown => "Karşıda onay penceresi açıldı, yanıt bekleniyor...",
                 _ => p.Message ?? StatusText.Text,
             };
-            StatusText.Foreground = new SolidColorBrush(p.Stage == "noack"
+            StatusText.Foreground = new SolidColorBrush(p.Stage == ConnectStages.NoAck
                 ? Color.FromRgb(0x8A, 0x5A, 0x00)   // no acknowledgement from the other side
                 : Color.FromRgb(0x0B, 0x3D, 0x91));
         });
@@ -109,7 +109,7 @@ public partial class ConnectDialog : Window
                 Connected?.Invoke(result.SessionId!.Value, _title, _openFiles);
                 Close();
             }
-            else if (result.Error != RejectReasons.Message("cancelled"))
+            else if (result.Error != RejectReasons.Message(RejectReasons.Cancelled))
             {
                 ShowError(result.Error ?? "Bağlanılamadı.");
             }

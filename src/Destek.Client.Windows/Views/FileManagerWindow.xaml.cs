@@ -362,12 +362,12 @@ public partial class FileManagerWindow : Window
                 await _remote.RequestAsync("mkdir", d);
             }
 
-            ConflictChoice? all = null;
+            ConflictChoice? choiceForAll = null;
             for (int i = 0; i < files.Count; i++)
             {
                 var (local, remote, size) = files[i];
                 SetStatus($"Gönderiliyor ({i + 1}/{files.Count}): {Path.GetFileName(local)}");
-                var mode = all switch { ConflictChoice.Overwrite => (byte)1, ConflictChoice.Rename => (byte)2, _ => (byte)0 };
+                var mode = choiceForAll switch { ConflictChoice.Overwrite => TransferMode.Overwrite, ConflictChoice.Rename => TransferMode.Rename, _ => TransferMode.Skip };
                 long before = sent;
                 var ack = await _remote.UploadAsync(local, remote, mode, n =>
                 {
@@ -377,14 +377,14 @@ public partial class FileManagerWindow : Window
                 if (ack.Error == "exists")
                 {
                     ConflictChoice choice;
-                    if (all is { } allChoice) choice = allChoice;
+                    if (choiceForAll is { } allChoice) choice = allChoice;
                     else
                     {
-                        choice = Ask(Path.GetFileName(remote), out bool all2);
-                        if (all2) all = choice;
+                        choice = Ask(Path.GetFileName(remote), out bool applyAll);
+                        if (applyAll) choiceForAll = choice;
                     }
                     if (choice == ConflictChoice.Skip) { skipped++; sent = before + size; continue; }
-                    ack = await _remote.UploadAsync(local, remote, choice == ConflictChoice.Overwrite ? (byte)1 : (byte)2,
+                    ack = await _remote.UploadAsync(local, remote, choice == ConflictChoice.Overwrite ? TransferMode.Overwrite : TransferMode.Rename,
                         n =>
                         {
                             sent += n;
@@ -434,34 +434,33 @@ public partial class FileManagerWindow : Window
             }
             foreach (var item in remoteItems)
             {
-                string nm = Path.GetFileName(item.Path);
-                if (item.IsDir) await Collect(item.Path, LocalChild(targetDir, nm));
-                else files.Add((item.Path, LocalChild(targetDir, nm), item.Size));
+                string name = Path.GetFileName(item.Path);
+                if (item.IsDir) await Collect(item.Path, LocalChild(targetDir, name));
+                else files.Add((item.Path, LocalChild(targetDir, name), item.Size));
             }
             foreach (var d in dirs) Directory.CreateDirectory(d);
 
             long total = Math.Max(1, files.Sum(f => f.Size)), received = 0;
-            Action<long>? slot = null;
-            void Add(long n) => Dispatcher.BeginInvoke(() => Progress.Value = (received += n) * 100.0 / total);
+            void AddReceived(long n) => Dispatcher.BeginInvoke(() => Progress.Value = (received += n) * 100.0 / total);
 
-            ConflictChoice? all = null;
+            ConflictChoice? choiceForAll = null;
             for (int i = 0; i < files.Count; i++)
             {
                 var (remote, local, size) = files[i];
                 if (File.Exists(local))
                 {
                     ConflictChoice choice;
-                    if (all is { } allChoice) choice = allChoice;
+                    if (choiceForAll is { } allChoice) choice = allChoice;
                     else
                     {
-                        choice = Ask(Path.GetFileName(local), out bool all3);
-                        if (all3) all = choice;
+                        choice = Ask(Path.GetFileName(local), out bool applyAll);
+                        if (applyAll) choiceForAll = choice;
                     }
                     if (choice == ConflictChoice.Skip) { skipped++; received += size; continue; }
                     if (choice == ConflictChoice.Rename) local = UniqueLocal(local);
                 }
                 SetStatus($"İndiriliyor ({i + 1}/{files.Count}): {Path.GetFileName(remote)}");
-                await _remote.DownloadAsync(remote, local, slot ??= Add, ct);
+                await _remote.DownloadAsync(remote, local, AddReceived, ct);
                 done++;
             }
             Progress.Value = 100;

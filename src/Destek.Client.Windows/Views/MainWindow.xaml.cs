@@ -333,14 +333,14 @@ public partial class MainWindow : Window
         {
             accept = System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
                 System.Text.Encoding.UTF8.GetBytes(m.Password), System.Text.Encoding.UTF8.GetBytes(_tempPassword));
-            if (!accept) reason = "badpassword";
+            if (!accept) reason = RejectReasons.BadPassword;
         }
         else
         {
             var ask = ApprovalWindow.AskAsync(m.SessionId, ViewerLabel(m), 30);
             try { await App.Signal.ApprovalShownAsync(m.SessionId); } catch { } // sunucuya "onay penceresi gösterildi"
             accept = await ask;
-            if (!accept) reason = "rejected";
+            if (!accept) reason = RejectReasons.Rejected;
         }
 
         AppLog.Info($"Gelen bağlantı {m.ViewerUserName ?? m.ViewerDeviceCode}: {(accept ? "kabul" : "ret " + reason)} (ön yetki {m.PreAuthorized})");
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
         // Önce bekleyen sürüm sağlıklı mı bak: bozuksa yeniden açmak fayda etmez, sonsuz döngüye neden olur.
         var info = await UpdateService.FetchAsync();
         if (info == null) { AppLog.Info("Güncelleme bildirimi: indirilebilir güncelleme yok"); return; }
-        if (UpdateService.Failures(info.Version).Item1 >= 2)
+        if (UpdateService.Failures(info.Version).Count >= 2)
         { AppLog.Warn("Güncelleme bildirimi: " + info.Version + " iki kez kurulamadı, otomatik yeniden açılmıyor"); return; }
         AppLog.Info("Sunucu güncelleme bildirdi; program güncelleme için yeniden açılıyor");
         // Önce bu kopya kapatılır, sonra yeni süreç başlatılır.
@@ -398,8 +398,7 @@ public partial class MainWindow : Window
     {
         if (!m.IsHost) return;
         _host?.Dispose();
-        string? label;
-        _incomingNames.Remove(m.SessionId, out label);
+        _incomingNames.Remove(m.SessionId, out var label);
         var sid = m.SessionId;
         _host = new HostSession(sid, label ?? "ID " + m.PeerDeviceCode, false);
         _host.DisconnectRequested += async () =>
@@ -571,7 +570,7 @@ public partial class MainWindow : Window
             {
                 new RemoteWindow(result.SessionId!.Value, title, openFiles).Show();
             }
-            else if (result.Error?.StartsWith(RejectReasons.Message("badpassword")) ?? false)
+            else if (result.Error?.StartsWith(RejectReasons.Message(RejectReasons.BadPassword)) ?? false)
             {
                 OpenConnectDialog(d.DeviceCode, title, null, autoStart: false, openFiles, "Hatırlanan şifre artık geçerli değil.");
             }
@@ -762,7 +761,7 @@ public partial class MainWindow : Window
             || d.MachineName.Contains(q, StringComparison.CurrentCultureIgnoreCase);
 
         bool Expanded(TreeNode n) => q.Length > 0 || !_ui.CollapsedGroups.Contains(n.Key);
-        void AddWithSave(TreeNode n)
+        void TrackExpansion(TreeNode n)
         {
             n.InitExpanded(Expanded(n));
             n.ExpandedChanged = OnNodeExpanded; // kullanıcı açıp kapatınca hatırlanır
@@ -771,11 +770,11 @@ public partial class MainWindow : Window
         RootNode BuildRoot(string key, string title, IEnumerable<SavedDeviceDto> devs)
         {
             var root = new RootNode(key, title);
-            AddWithSave(root);
+            TrackExpansion(root);
             foreach (var g in devs.GroupBy(CustomerOf, cmp).OrderBy(g => g.Key, cmp))
             {
                 var cust = new CustomerNode(g.Key, key) { Total = g.Count(), Online = g.Count(d => d.IsOnline) };
-                AddWithSave(cust);
+                TrackExpansion(cust);
                 foreach (var d in g.Where(d => (showOffline || d.IsOnline) && Match(d))
                     .OrderByDescending(d => d.IsOnline).ThenBy(d => d.DisplayName, cmp))
                 {
@@ -795,15 +794,15 @@ public partial class MainWindow : Window
 
         // Yetkililer: kullanıcı listesi.
         var usrRoot = new RootNode("yetkililer", "Yetkililer");
-        AddWithSave(usrRoot);
+        TrackExpansion(usrRoot);
         bool sys = App.Api.IsSystemAdmin;
         int? myCompany = App.Api.Session?.CompanyId;
         int? myUser = App.Api.Session?.UserId;
         bool UserMatch(ColleagueDto u) => q.Length == 0
             || u.DisplayName.Contains(q, StringComparison.CurrentCultureIgnoreCase)
             || (u.CompanyName?.Contains(q, StringComparison.CurrentCultureIgnoreCase) ?? false);
-        bool MyCompany(ColleagueDto u) => !sys || u.CompanyId == null || u.CompanyId == myCompany;
-        foreach (var u in _colleagues.Where(MyCompany).Where(UserMatch))
+        bool IsOwnCompany(ColleagueDto u) => !sys || u.CompanyId == null || u.CompanyId == myCompany;
+        foreach (var u in _colleagues.Where(IsOwnCompany).Where(UserMatch))
             usrRoot.Children.Add(new UserNode(u, sys && u.Id != myUser));
         if (sys)
         {
@@ -811,7 +810,7 @@ public partial class MainWindow : Window
                 .GroupBy(u => u.CompanyName ?? "-", cmp).OrderBy(g => g.Key, cmp))
             {
                 var sub = new CompanyUsersNode(g.Key) { Total = g.Count(), Online = g.Count(u => u.IsOnline) };
-                AddWithSave(sub);
+                TrackExpansion(sub);
                 foreach (var u in g.Where(UserMatch)) sub.Users.Add(new UserNode(u, true));
                 if (sub.Users.Count > 0) usrRoot.Children.Add(sub);
             }
@@ -977,8 +976,8 @@ public partial class MainWindow : Window
     private async void DeviceDelete_Click(object sender, RoutedEventArgs e)
     {
         if (SelectedDevice is not { } d) return;
-        string describeGroup = d.Dto.Visibility == DeviceScope.Company ? "\nŞirket cihazıdır: şirketteki herkesin listesinden kaldırılır." : "";
-        if (MessageBox.Show(this, $"{d.Dto.DisplayName} listeden kaldırılsın mı?{describeGroup}",
+        string companyNote = d.Dto.Visibility == DeviceScope.Company ? "\nŞirket cihazıdır: şirketteki herkesin listesinden kaldırılır." : "";
+        if (MessageBox.Show(this, $"{d.Dto.DisplayName} listeden kaldırılsın mı?{companyNote}",
             "Onay", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
         await Guard("Cihaz kaldırılamadı", async () =>
         {

@@ -22,13 +22,12 @@ public partial class ReportsWindow : Window
         ToDate.SelectedDate = DateTime.Today;
         FromDate.SelectedDate = DateTime.Today.AddDays(-30);
 
-        var kapsam = App.Api.Session?.Role switch
+        Title = App.Api.Session?.Role switch
         {
-            2 => "Raporlar - tüm kullanıcılar",
-            1 => "Raporlar - şirketimin kullanıcıları",
+            UserRoles.SystemAdmin => "Raporlar - tüm kullanıcılar",
+            UserRoles.CompanyAdmin => "Raporlar - şirketimin kullanıcıları",
             _ => "Raporlar - bağlantılarım",
         };
-        Title = kapsam;
 
         Loaded += async (_, _) => await LoadAsync();
     }

@@ -18,11 +18,11 @@ public partial class UserEditWindow : Window
         // Rol seçimi: üçüncü rolü yalnızca sistem yöneticisi verebilir
         var roles = new List<KeyValuePair<byte, string>>
         {
-            new(0, UserRoles.Name(0)),
-            new(1, UserRoles.Name(1)),
+            new(UserRoles.Member, UserRoles.Name(UserRoles.Member)),
+            new(UserRoles.CompanyAdmin, UserRoles.Name(UserRoles.CompanyAdmin)),
         };
         if (api.IsSystemAdmin)
-            roles.Add(new(2, UserRoles.Name(2)));
+            roles.Add(new(UserRoles.SystemAdmin, UserRoles.Name(UserRoles.SystemAdmin)));
         RoleCombo.ItemsSource = roles;
         CompanyCombo.ItemsSource = companies;
         CompanyCombo.IsEnabled = api.IsSystemAdmin && existing is null; // şirket değişimi yok
@@ -31,7 +31,7 @@ public partial class UserEditWindow : Window
         {
             // Yeni kullanıcı ekleme
             Title = "Kullanıcı ekle";
-            RoleCombo.SelectedValue = (byte)0;
+            RoleCombo.SelectedValue = UserRoles.Member;
             CompanyCombo.SelectedItem = companies.FirstOrDefault(c =>
                 c.Id == api.Session?.CompanyId) ?? companies.FirstOrDefault();
             ActiveCheck.Visibility = Visibility.Collapsed;
@@ -77,7 +77,7 @@ public partial class UserEditWindow : Window
     private async void Save_Click(object sender, RoutedEventArgs e)
     {
         if (string.IsNullOrWhiteSpace(NameBox.Text)) { ShowError("Ad gerekli."); return; }
-        var role = RoleCombo.SelectedValue is byte r ? r : (byte)0;
+        var role = RoleCombo.SelectedValue is byte r ? r : UserRoles.Member;
         SaveButton.IsEnabled = false;
         try
         {

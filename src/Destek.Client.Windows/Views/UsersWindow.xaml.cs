@@ -13,7 +13,7 @@ public partial class UsersWindow : Window
     public UsersWindow()
     {
         InitializeComponent();
-        AddCompanyButton.Visibility = App.Api.IsSystemAdmin ? Visibility.Visible : Visibility.Collapsed;
+        CompaniesButton.Visibility = App.Api.IsSystemAdmin ? Visibility.Visible : Visibility.Collapsed;
         Loaded += async (_, _) => await LoadAsync();
     }
 
@@ -25,10 +25,9 @@ public partial class UsersWindow : Window
         {
             _companies = await App.Api.GetCompaniesAsync();
             var users = await App.Api.GetUsersAsync();
-            var rows = users
+            UserList.ItemsSource = users
                 .Where(u => ShowInactiveCheck.IsChecked == true || u.IsActive)
                 .Select(u => new UserRowVm(u)).ToList();
-            UserList.ItemsSource = rows;
             InfoText.Text = $"{users.Count} kullanıcı ({users.Count(u => u.IsActive)} aktif)"
                 + (App.Api.IsSystemAdmin ? "" : " — sadece kendi şirketinizin kullanıcıları gösterilir");
         }
@@ -84,7 +83,7 @@ public partial class UsersWindow : Window
             "Şifre sıfırla");
     }
 
-    private async void AddCompany_Click(object sender, RoutedEventArgs e)
+    private async void Companies_Click(object sender, RoutedEventArgs e)
     {
         new CompaniesWindow { Owner = this }.ShowDialog();
         await LoadAsync();
