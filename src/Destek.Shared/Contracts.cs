@@ -32,7 +32,7 @@ public static class PacketRules
 // viewer -> host dosya sistemi istegi (Dosya Yoneticisi sekmesi).
 //   LIST{Path?}                 → FsResponse{Entries, Path=cozulmus goreli yol}
 //   MKDIR/RENAME/DELETE{Path[,Path2]} → FsResponse{Error?} (basarida Path/Path2 okunur ust dizini yeniler)
-//   SERVERS                     → FsResponse{Entries(IsDir=surucu)}
+//   DRIVES                      → FsResponse{Entries(IsDir=surucu)}
 public record FsRequest(int Id, string Op, string? Path = null, string? Path2 = null);
 // Path = cozulmus (tam yollu) DIZIN yolu; viewer ust dizin/breadcrumb icin kullanir
 public record FsEntry(string Name, bool IsDir, long Size, DateTime Modified, string? FullPath = null);
