@@ -248,7 +248,7 @@ public static class UpdateService
         } else {
             $n = 1
             try { $p = (Get-Content -LiteralPath $fail -Raw -ErrorAction Stop).Trim().Split('|'); if ($p[0] -eq {{Q(version)}}) { $n = [int]$p[1] + 1 } } catch {}
-            Set-Content -LiteralPath $fail -Value ({{Q(version)}} + '|' + $n + '|Hizmet exe dosyasını güncellemedi (sürüm ' + $fv + '). Hizmet günlüğü: %ProgramData%\3PlusPC Destek\logs') -Encoding UTF8
+            Set-Content -LiteralPath $fail -Value ({{Q(version)}} + '|' + $n + '|Hizmet exe dosyasını güncellemedi (sürüm ' + $fv + '). Hizmet günlüğü: %ProgramData%\quaroRo Destek\logs') -Encoding UTF8
             Log "Zaman aşımı: dosya sürümü $fv ($n. başarısızlık); eski sürüm açılıyor"
         }
         Start-Process -FilePath $target
