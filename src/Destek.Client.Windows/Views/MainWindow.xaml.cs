@@ -379,9 +379,9 @@ public partial class MainWindow : Window
         _updateRestartPending = true;
         // Önce bekleyen sürüm sağlıklı mı bak: bozuksa yeniden açmak fayda etmez, sonsuz döngüye neden olur.
         var info = await UpdateService.FetchAsync();
-        if (info == null) { AppLog.Info("Güncelleme bildirimi: indirilebilir güncelleme yok"); return; }
+        if (info == null) { _updateRestartPending = false; AppLog.Info("Güncelleme bildirimi: indirilebilir güncelleme yok"); return; }
         if (UpdateService.Failures(info.Version).Count >= 2)
-        { AppLog.Warn("Güncelleme bildirimi: " + info.Version + " iki kez kurulamadı, otomatik yeniden açılmıyor"); return; }
+        { _updateRestartPending = false; AppLog.Warn("Güncelleme bildirimi: " + info.Version + " iki kez kurulamadı, otomatik yeniden açılmıyor"); return; }
         AppLog.Info("Sunucu güncelleme bildirdi; program güncelleme için yeniden açılıyor");
         // Önce bu kopya kapatılır, sonra yeni süreç başlatılır.
         try
@@ -493,6 +493,7 @@ public partial class MainWindow : Window
                 "Windows ile başlat", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         int code = await Unattended.ServiceInstaller.RunElevatedAsync(["--uninstall-service"]);
         if (code == -1) MessageBox.Show(this, "Yönetici onayı verilmedi.", "Windows ile başlat");
+        else if (code != 0) MessageBox.Show(this, $"Hizmet kaldırılamadı (çıkış kodu {code}).", "Windows ile başlat");
         else
         {
             _ui.BackgroundOptOut = true; // kullanıcı kaldırdı: program kendiliğinden arka plana alınmasın
@@ -916,7 +917,7 @@ public partial class MainWindow : Window
     {
         // Boş alana çift tık hiçbir şey yapmasın.
         var src = e.OriginalSource as DependencyObject;
-        if (src != null && ItemsControl.ContainerFromElement(DeviceTree, src) == null && SelectedDevice == null) return;
+        if (src != null && ItemsControl.ContainerFromElement(DeviceTree, src) == null) return;
         if (SelectedDevice is { } d) { e.Handled = true; await ConnectToDeviceAsync(d.Dto, openFiles: false); return; }
         if (DeviceTree.SelectedItem is UserNode un && un.CanRequest) { e.Handled = true; await RequestUserConnectAsync(un.User); }
     }
