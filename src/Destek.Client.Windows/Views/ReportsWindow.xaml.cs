@@ -6,7 +6,7 @@ namespace Destek.Client.Windows.Views;
 
 /// <summary>
 /// İşlem raporları: hangi teknisyen hangi kullanıcıya, ne kadar sürdü, ne aktarıldı.
-/// Sekme iki listeden biridir — oturum kaydı hemen, dosya kaydı ilk açıldığında yüklenir.
+/// Sekme iki listeden biridir — oturum kaydı hemen, dosya kaydı sekmesi ilk kez ya da oturum kaydı yenilendikten sonra açıldığında yüklenir.
 /// Başlık kullanıcı düzeyine göre belirlenir.
 /// </summary>
 public partial class ReportsWindow : Window
@@ -60,6 +60,7 @@ public partial class ReportsWindow : Window
                 return;
             }
 
+            _filesLoaded = false; // dosya listesi eski aralık/arama için: sekmesine dönülünce yeniden yüklenir
             var sessions = await App.Api.GetSessionReportAsync(from, to, SearchBox.Text);
             _sessions = sessions.Select(r => new SessionItem(
                 Local(r.StartedAt),
