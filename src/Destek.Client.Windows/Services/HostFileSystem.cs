@@ -131,10 +131,11 @@ public sealed class HostFileSystem : IDisposable
             case PacketType.DownloadRequest:
             {
                 var d = Packets.ReadJson<DownloadRequest>(p);
+                FileStream? fs = null;
                 try
                 {
                     var path = Validate(d.Path);
-                    var fs = RunAsUser(() => new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                    fs = RunAsUser(() => new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                     var cts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token);
                     _downloads[d.TransferId] = cts;
                     await Send(Packets.Json(PacketType.TransferAck, new TransferAck(d.TransferId, null, path, fs.Length)));
@@ -142,6 +143,9 @@ public sealed class HostFileSystem : IDisposable
                 }
                 catch (Exception ex)
                 {
+                    // Onay gönderilemediyse açılan dosya ve iptal kaynağı bırakılır.
+                    if (fs != null) await fs.DisposeAsync();
+                    if (_downloads.TryRemove(d.TransferId, out var cts)) cts.Dispose();
                     await Send(Packets.Json(PacketType.TransferAck, new TransferAck(d.TransferId, Friendly(ex), null, 0)));
                 }
                 break;
@@ -217,7 +221,8 @@ public sealed class HostFileSystem : IDisposable
                 var to = Validate(r.Path2);
                 RunAsUser(() =>
                 {
-                    if (File.Exists(to) || Directory.Exists(to))
+                    // Yalnız harf büyüklüğü değişiyorsa bulunan öğe kaynağın kendisidir.
+                    if (!from.Equals(to, StringComparison.OrdinalIgnoreCase) && (File.Exists(to) || Directory.Exists(to)))
                         throw new IOException("Bu adla bir öğe zaten var.");
                     if (Directory.Exists(from)) Directory.Move(from, to);
                     else File.Move(from, to);
