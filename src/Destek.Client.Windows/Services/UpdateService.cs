@@ -109,7 +109,7 @@ public static class UpdateService
                 LaunchExeSwap(owner, file, info.Version);
                 break;
             case ".zip":
-                LaunchZipExtract(file);
+                LaunchZipExtract(file, info.Version);
                 break;
             default: // .msi vb. -> kurucuyu ayrıca başlat
                 Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
@@ -306,7 +306,7 @@ public static class UpdateService
         }
         """;
 
-    private static void LaunchZipExtract(string zip)
+    private static void LaunchZipExtract(string zip, string version)
     {
         var dir = ClientConfig.ExeDir.TrimEnd('\\');
         var ps = $$"""
@@ -315,8 +315,15 @@ public static class UpdateService
             $cfg = Join-Path {{Q(dir)}} {{Q("destek.config.json")}}
             $bak = Join-Path $env:TEMP 'destek.config.json.bak'
             if (Test-Path $cfg) { Copy-Item $cfg $bak -Force }
-            Expand-Archive -LiteralPath {{Q(zip)}} -DestinationPath {{Q(dir)}} -Force
-            if (Test-Path $bak) { Copy-Item $bak $cfg -Force }
+            try {
+                Expand-Archive -LiteralPath {{Q(zip)}} -DestinationPath {{Q(dir)}} -Force
+                if (Test-Path $bak) { Copy-Item $bak $cfg -Force }
+            } catch {
+                # Klasöre yazılamadı vb.: başarısızlık sayılır (exe güncellemesindeki gibi) ve eski sürüm açılır
+                $fail = {{Q(FailureFile)}}; $n = 0
+                if (Test-Path -LiteralPath $fail) { $parts = (Get-Content -LiteralPath $fail -Raw).Trim().Split('|'); if ($parts[0] -eq {{Q(version)}}) { $n = [int]$parts[1] } }
+                Set-Content -LiteralPath $fail -Value ("{0}|{1}|{2}" -f {{Q(version)}}, ($n + 1), $_.Exception.Message) -Encoding UTF8
+            }
             Start-Process -FilePath {{Q(ExePath)}}
             """;
         RunHiddenScript(ps);
